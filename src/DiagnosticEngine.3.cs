@@ -149,13 +149,13 @@ namespace PrilaVia
                     probe.ConnectionState = EndpointConnectionState.Disconnected;
                     probe.Outcome = "فایروال ویندوز بسته را حذف کرده است";
                 }
-                Add(DiagnosticLevel.Error, "مسدودشدن UDP در فایروال ویندوز", "در لاگ فایروال ویندوز، حذف بسته UDP برای این مقصدها ثبت شد: " + string.Join("، ", droppedEndpoints.ToArray()) + ".", "برای درسان\u200Cدسک یا مقصدهای ذکرشده قانون خروجی UDP مجاز ایجاد کنید و بررسی تازه را اجرا کنید. اگر رایانه تحت مدیریت سازمان است، این کار باید توسط مدیر شبکه انجام شود.", 59, actionKind: DiagnosticActionKind.FirewallSettings, actionTarget: "باز کردن فایروال ویندوز");
+                Add(DiagnosticLevel.Error, "مسدودشدن UDP در فایروال ویندوز", "در لاگ فایروال ویندوز، حذف بسته UDP برای این مقصدها ثبت شد: " + string.Join("، ", droppedEndpoints.ToArray()) + ".", "برای درسان\u200Cدسک یا مقصدهای ذکرشده قانون خروجی UDP مجاز ایجاد کنید و بررسی تازه را اجرا کنید. اگر رایانه تحت مدیریت سازمان است، این کار باید توسط مدیر شبکه انجام شود.", 59, actionKind: DiagnosticActionKind.FirewallSettings, actionLabel: "باز کردن فایروال ویندوز");
             }
             else if (outboundBlocked)
             {
                 // A default Block policy is only a warning, since a separate allow rule could
                 // still let the traffic through.
-                Add(DiagnosticLevel.Warning, "سیاست خروجی فایروال ویندوز", "در دست\u200Cکم یک پروفایل فعال فایروال، سیاست پیش\u200Cفرض ارتباط خروجی روی Block است. ممکن است قانون مجازکننده جداگانه وجود داشته باشد؛ بنابراین این مورد به\u200Cتنهایی مسدودی قطعی پورت نیست.", "وجود قانون Allow برای برنامه درسان\u200Cدسک و UDP مقصدهای گزارش را بررسی کنید. در رایانه سازمانی، مدیر شبکه باید Policy مؤثر را کنترل کند.", 59, actionKind: DiagnosticActionKind.FirewallSettings, actionTarget: "باز کردن فایروال ویندوز");
+                Add(DiagnosticLevel.Warning, "سیاست خروجی فایروال ویندوز", "در دست\u200Cکم یک پروفایل فعال فایروال، سیاست پیش\u200Cفرض ارتباط خروجی روی Block است. ممکن است قانون مجازکننده جداگانه وجود داشته باشد؛ بنابراین این مورد به\u200Cتنهایی مسدودی قطعی پورت نیست.", "وجود قانون Allow برای برنامه درسان\u200Cدسک و UDP مقصدهای گزارش را بررسی کنید. در رایانه سازمانی، مدیر شبکه باید Policy مؤثر را کنترل کند.", 59, actionKind: DiagnosticActionKind.FirewallSettings, actionLabel: "باز کردن فایروال ویندوز");
             }
             else if (MilelixScanFacts.AllProfilesOff(activeProfiles))
             {

@@ -105,7 +105,7 @@ namespace PrilaVia
 
             bool unexpected;
             // A null detail means nothing worth reporting, so no finding is added; unexpected
-            // picks between Warn and Info and between the two advice texts.
+            // picks between Warning and Info and between the two advice texts.
             string detail = MilelixScanFacts.DescribeSystemEvents(found, out unexpected);
             if (detail == null)
             {
@@ -113,7 +113,7 @@ namespace PrilaVia
             }
 
             Add(
-                unexpected ? DiagnosticLevel.Warn : DiagnosticLevel.Info,
+                unexpected ? DiagnosticLevel.Warning : DiagnosticLevel.Info,
                 "خاموشی و توقف‌های ثبت‌شده در ویندوز",
                 detail,
                 unexpected
@@ -177,20 +177,20 @@ namespace PrilaVia
             // Distinct lists a server once even when two adapters both point at it.
             string serversText = servers.Count == 0 ? "سرور DNS پیدا نشد" : "سرورهای DNS: " + string.Join("، ", servers.Distinct().ToArray());
             string result = string.Join("؛ ", lookups.Select(a => a.Key + " ← " + a.Value).ToArray());
-            // A single name that fails to resolve is enough for Warn; an empty DnsNames list
-            // counts as all resolved and yields Pass.
+            // A single name that fails to resolve is enough for Warning; an empty DnsNames list
+            // counts as all resolved and yields Ok.
             bool resolves = lookups.All(a => MilelixScanFacts.Resolved(a.Value));
 
             Add(
-                resolves ? DiagnosticLevel.Pass : DiagnosticLevel.Warn,
+                resolves ? DiagnosticLevel.Ok : DiagnosticLevel.Warning,
                 "تبدیل نام سرورهای درسان (DNS)",
                 serversText + ". " + result + ".",
                 resolves
                     ? "تبدیل نام کار می‌کند؛ اقدامی لازم نیست."
                     : "تبدیل نام نشانی‌های درسان در " + (4) + " ثانیه انجام نشد؛ اینترنت، DNS کارت شبکه یا فیلترشکن را بررسی کنید.",
                 impact: 30,
-                action: resolves ? DiagnosticActionKind.None : DiagnosticActionKind.RepairNetworking,
-                recommendation: resolves ? (string)null : "بررسی و اصلاح DNS");
+                actionKind: resolves ? DiagnosticActionKind.None : DiagnosticActionKind.RepairNetworking,
+                actionLabel: resolves ? (string)null : "بررسی و اصلاح DNS");
         }
 
         // ------------- portable leftover -------------

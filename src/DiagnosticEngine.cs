@@ -267,7 +267,7 @@ private void AnalyzeConnectionPath(string text)
                 endpoints.Add(new ServerEndpoint
                 {
                     ServerKind = serverKind,
-                    Address = address,
+                    Address = MilelixNetworkSettings.Address(address),
                     Port = port,
                     Protocol = EndpointProtocol.Tcp
                 });
@@ -277,7 +277,7 @@ private void AnalyzeConnectionPath(string text)
                 endpoints.Add(new ServerEndpoint
                 {
                     ServerKind = serverKind,
-                    Address = address,
+                    Address = MilelixNetworkSettings.Address(address),
                     Port = port,
                     Protocol = EndpointProtocol.Udp
                 });

@@ -533,7 +533,7 @@ namespace PrilaVia
         {
             // Distinct keeps the reference address from being traced twice when it is itself
             // failing.
-            foreach (string ip in probes.Concat(new string[] { "203.0.113.14" }).Distinct())
+            foreach (string ip in probes.Concat(new string[] { MilelixNetworkSettings.Address("203.0.113.14") }).Distinct())
             {
                 // The loop value is copied so each task's lambda holds its own target.
                 string target = ip;
@@ -579,7 +579,7 @@ namespace PrilaVia
                 Probes = snap.Probes.Where(delegate(ReachProbe p) { return p.Ip == ip; }).ToList(),
                 WorkingEndpoints = snap.Probes.Count(delegate(ReachProbe p) { return p.Ok; }),
                 Trace = traceOf(ip),
-                Reference = traceOf("203.0.113.14"),
+                Reference = traceOf(MilelixNetworkSettings.Address("203.0.113.14")),
                 OwnAddresses = own,
                 DefaultGateways = MilelixServerReach.DefaultGateways(snap.Routes),
                 CoveringRoutes = MilelixServerReach.CoveringRoutes(snap.Routes.Where(delegate(RouteEntry r) { return !r.Persistent; }), ip),
