@@ -25,6 +25,36 @@ namespace PrilaVia
         /// </summary>
         public DiagnosticRun Run(Action<int, string, DiagnosticResult> progress)
         {
+            Begin(progress);
+            // Each check catches its own exceptions; this guard only keeps one that does not from
+            // ending the run.
+            Action[] checks =
+            {
+                TestOldCopies, TestBrokenInstall, TestCloneMac, TestPortableLeftover, TestEchoOption, TestIncomingLimits,
+                TestMilelixService, TestStorage, TestGraphics, TestNetwork, TestWrongCard, TestServerReach, TestLogs,
+                ApplyUdpLogEvidence, TestPeerVersions, TestProtectedPlayers, TestSystemEvents
+            };
+            foreach (Action check in checks)
+            {
+                try
+                {
+                    check();
+                }
+                catch (Exception ex)
+                {
+                    AddTechnical("خطای بررسی " + check.Method.Name, ex.GetBaseException().Message);
+                }
+            }
+            Finish();
+            return run;
+        }
+
+        /// <summary>
+        /// Fills the run's own facts before any check: its folder, the log window, the client's
+        /// processes and the newest installed version.
+        /// </summary>
+        private void Begin(Action<int, string, DiagnosticResult> progress)
+        {
             this.progress = progress;
             addCounter = 0;
             run = new DiagnosticRun { StartedAt = DateTime.Now };
@@ -56,7 +86,7 @@ namespace PrilaVia
             try
             {
                 run.InstalledVersion = FindInstalledApplications(delegate(string name, string detail) { AddTechnical(name, SafePath(detail)); })
-                    .Where(item => item.ParsedVersion != null).Select(item => item.ParsedVersion).DefaultIfEmpty(null).Max();
+                    .Select(item => item.ParsedVersion).Max();
             }
             catch (Exception ex)
             {
@@ -64,25 +94,13 @@ namespace PrilaVia
             }
             AddTechnical("نسخهٔ ابزار", CurrentVersion);
             AddTechnical("بازهٔ لاگ", run.LogWindowStart.ToString("o") + " - " + run.LogWindowEnd.ToString("o") + "; FreshMode=" + run.FreshLogScan);
-            // Each check catches its own exceptions; this guard only keeps one that does not from
-            // ending the run.
-            Action[] checks =
-            {
-                TestOldCopies, TestBrokenInstall, TestCloneMac, TestPortableLeftover, TestEchoOption, TestIncomingLimits,
-                TestMilelixService, TestStorage, TestGraphics, TestNetwork, TestWrongCard, TestServerReach, TestLogs,
-                ApplyUdpLogEvidence, TestPeerVersions, TestProtectedPlayers, TestSystemEvents
-            };
-            foreach (Action check in checks)
-            {
-                try
-                {
-                    check();
-                }
-                catch (Exception ex)
-                {
-                    AddTechnical("خطای بررسی " + check.Method.Name, ex.GetBaseException().Message);
-                }
-            }
+        }
+
+        /// <summary>
+        /// Writes report.txt into the run folder.
+        /// </summary>
+        private void Finish()
+        {
             Report(98, "در حال نوشتن گزارش...");
             try
             {
@@ -93,7 +111,6 @@ namespace PrilaVia
                 AddTechnical("فایل report.txt نوشته نشد", ex.Message);
             }
             Report(100, "بررسی تمام شد.");
-            return run;
         }
 
         /// <summary>

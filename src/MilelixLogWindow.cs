@@ -4,6 +4,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace PrilaVia
@@ -44,11 +45,28 @@ namespace PrilaVia
         }
     }
 
+    /// <summary>
+    /// The time at the start of a client log line: "[yyyy-MM-dd HH:mm:ss.ffffff +hh:mm] LEVEL
+    /// [src/file.rs:NN] message". The client writes its own local time, so the offset is not
+    /// applied.
+    /// </summary>
     internal static class MilelixLogTime
     {
+        private static readonly Regex Stamp = new Regex(@"^\s*\[(\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2})", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+
+        /// <summary>
+        /// The line's local time to the second, or null for a line without a stamp.
+        /// </summary>
         internal static DateTime? Parse(string line)
         {
-            throw new NotImplementedException();
+            Match match = Stamp.Match(line ?? "");
+            DateTime time;
+            if (!match.Success || !DateTime.TryParseExact(match.Groups[1].Value, "yyyy-MM-dd HH:mm:ss",
+                CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out time))
+            {
+                return null;
+            }
+            return time;
         }
     }
 

@@ -4,7 +4,6 @@
  */
 using System;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace PrilaVia.Tests
@@ -14,11 +13,12 @@ namespace PrilaVia.Tests
         [Fact]
         public void RunWritesReportIntoRunFolder()
         {
-            string root = Path.Combine(Path.GetTempPath(), "prilavia-" + Guid.NewGuid().ToString("N"));
+            string root = Harness.TempFolder();
             var engine = new DiagnosticEngine("127.0.0.1", 1, 500, root, Path.Combine(root, "no-logs"));
             DiagnosticRun run = engine.Run(null);
-            Assert.True(File.Exists(Path.Combine(run.RunFolder, DiagnosticEngine.ReportFile)));
-            Assert.Contains(run.Results, r => r.Title.StartsWith("پوشه لاگ", StringComparison.Ordinal));
+            string report = File.ReadAllText(Path.Combine(run.RunFolder, DiagnosticEngine.ReportFile));
+            Assert.Contains("[Warning] پوشه لاگ", report);
+            Assert.Contains("== Technical ==", report);
         }
     }
 }

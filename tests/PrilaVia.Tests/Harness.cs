@@ -1,0 +1,57 @@
+/*
+ * Test helpers: a temporary folder, and a run of chosen checks of an engine between the run's own
+ * Begin and Finish, as Run joins them, so a test need not wait for every check.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PrilaVia.Tests
+{
+    internal static class Harness
+    {
+        internal static string TempFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "prilavia-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// Begins a run, calls the named private checks in order, finishes the run and returns it.
+        /// </summary>
+        internal static DiagnosticRun Checks(DiagnosticEngine engine, params string[] checks)
+        {
+            Call(engine, "Begin", new object[] { null });
+            foreach (string check in checks)
+            {
+                Call(engine, check, new object[0]);
+            }
+            Call(engine, "Finish", new object[0]);
+            return (DiagnosticRun)typeof(DiagnosticEngine).GetField("run", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine);
+        }
+
+        private static void Call(DiagnosticEngine engine, string name, object[] arguments)
+        {
+            MethodInfo method = typeof(DiagnosticEngine).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance)
+                .First(m => m.Name == name && m.GetParameters().Length == arguments.Length);
+            try
+            {
+                method.Invoke(engine, arguments);
+            }
+            catch (TargetInvocationException ex)
+            {
+                throw ex.InnerException;
+            }
+        }
+
+        internal static DiagnosticResult Row(DiagnosticRun run, string title)
+        {
+            return run.Results.FirstOrDefault(r => r.Title == title);
+        }
+    }
+}
