@@ -18,9 +18,12 @@ namespace PrilaVia
         public string RouteOutput = "";
         public List<RouteEntry> Routes = new List<RouteEntry>();
 
+        /// <summary>
+        /// The verdict on the protocol exchanges with the ID servers; None when there were none.
+        /// </summary>
         public ReplyVerdict Replies
         {
-            get { throw new NotImplementedException(); }
+            get { return MilelixReplyProbe.Verdict(Exchanges); }
         }
     }
 

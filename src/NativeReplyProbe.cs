@@ -27,6 +27,7 @@ namespace PrilaVia
 
     internal static class MilelixReplyProbe
     {
+        internal static ReplyVerdict Verdict(List<ReplyExchange> exchanges) { throw new NotImplementedException(); }
         internal static DiagnosticLevel Level(ReplyVerdict verdict) { throw new NotImplementedException(); }
         internal static string Finding(ReplyVerdict verdict, List<ReplyExchange> exchanges) { throw new NotImplementedException(); }
         internal static string Steps(ReplyVerdict verdict) { throw new NotImplementedException(); }

@@ -26,22 +26,35 @@ namespace PrilaVia.Tests
         /// </summary>
         internal static DiagnosticRun Checks(DiagnosticEngine engine, params string[] checks)
         {
-            Call(engine, "Begin", new object[] { null });
+            DiagnosticRun run = Begin(engine);
             foreach (string check in checks)
             {
-                Call(engine, check, new object[0]);
+                Call(engine, check);
             }
-            Call(engine, "Finish", new object[0]);
+            Call(engine, "Finish");
+            return run;
+        }
+
+        /// <summary>
+        /// Begins a run of the engine without calling any check, for tests that call one private
+        /// method with arguments through Call.
+        /// </summary>
+        internal static DiagnosticRun Begin(DiagnosticEngine engine)
+        {
+            Call(engine, "Begin", new object[] { null });
             return (DiagnosticRun)typeof(DiagnosticEngine).GetField("run", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine);
         }
 
-        private static void Call(DiagnosticEngine engine, string name, object[] arguments)
+        /// <summary>
+        /// Calls a private instance method of the engine and returns what it returns.
+        /// </summary>
+        internal static object Call(DiagnosticEngine engine, string name, params object[] arguments)
         {
             MethodInfo method = typeof(DiagnosticEngine).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance)
                 .First(m => m.Name == name && m.GetParameters().Length == arguments.Length);
             try
             {
-                method.Invoke(engine, arguments);
+                return method.Invoke(engine, arguments);
             }
             catch (TargetInvocationException ex)
             {
