@@ -3,7 +3,11 @@
  * machine.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace PrilaVia.Tests
@@ -19,6 +23,49 @@ namespace PrilaVia.Tests
             string report = File.ReadAllText(Path.Combine(run.RunFolder, DiagnosticEngine.ReportFile));
             Assert.Contains("[Warning] پوشه لاگ", report);
             Assert.Contains("== Technical ==", report);
+        }
+
+        [Fact]
+        public void EndpointCheckReportsListeningAndClosedPorts()
+        {
+            Dictionary<string, string> saved = MilelixNetworkSettings.AddressMap;
+            MilelixNetworkSettings.AddressMap = MilelixNetworkSettings.ParseMap(
+                "203.0.113.10=127.0.0.1 203.0.113.11=127.0.0.2 203.0.113.12=127.0.0.3 203.0.113.13=127.0.0.4");
+            var tcp = new TcpListener(IPAddress.Parse("127.0.0.1"), 21116);
+            var udp = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.1"), 21116));
+            var answering = new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        IPEndPoint from = null;
+                        byte[] datagram = udp.Receive(ref from);
+                        udp.Send(datagram, datagram.Length, from);
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true };
+            try
+            {
+                tcp.Start();
+                answering.Start();
+                DiagnosticEngine.DefaultReportsRoot = Harness.TempFolder();
+                DiagnosticRun run = Harness.Checks(new DiagnosticEngine(1), "TestServerEndpoints");
+                Assert.Equal(DiagnosticLevel.Ok, Harness.Row(run, "TCP سرور عادی — 127.0.0.1:21116").Level);
+                Assert.Equal(DiagnosticLevel.Ok, Harness.Row(run, "UDP سرور عادی — 127.0.0.1:21116").Level);
+                Assert.Equal(DiagnosticLevel.Error, Harness.Row(run, "TCP سرور عادی — 127.0.0.2:21116").Level);
+                Assert.Equal(DiagnosticLevel.Warning, Harness.Row(run, "ارتباط با بخشی از مقاصد TCP قطع است").Level);
+            }
+            finally
+            {
+                tcp.Stop();
+                udp.Close();
+                DiagnosticEngine.DefaultReportsRoot = null;
+                MilelixNetworkSettings.AddressMap = saved;
+            }
         }
     }
 }
