@@ -6,7 +6,7 @@
  * message"; FindLogSignals has already turned the source into "[src]" and "[rendezvous-health]"
  * into "[health]", both forms are accepted):
  *   a successful registration with the ID server (RegisteredAgain):
- *     "... INFO [src] [health] registration_ok ..." or "... INFO [src] UDP rendezvous registration succeeded"
+ *     "... INFO [src] [health] registration_result server=<host:port> transport=<udp|tcp> result=OK"
  *   lines that record no event (NonEventLine): a message that only echoes settings, starting with
  *     "options:", "config=", "settings:", "set option ...", "load config ...", and the periodic
  *     "[health] state|status|summary ..." lines that repeat counters.
@@ -34,7 +34,7 @@ namespace PrilaVia
         /// A successful registration with the ID server, after which a network failure is healed.
         /// </summary>
         internal static readonly Regex RegisteredAgain = new Regex(
-            @"\[(?:rendezvous-)?health\]\s+registration_ok\b|UDP rendezvous registration succeeded",
+            @"\[(?:rendezvous-)?health\]\s+registration_result\b.*\bresult=OK\b",
             RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
         internal sealed class RuleCount

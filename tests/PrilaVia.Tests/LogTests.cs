@@ -55,7 +55,7 @@ namespace PrilaVia.Tests
             // A settings echo names a proxy error but records no event.
             Write(logs, Path.Combine("server", "server_rCURRENT.log"), now.AddMinutes(-20),
                 Line(now.AddMinutes(-25), "WARN", "options: {\"proxy-url\":\"http://10.0.0.1:8080\",\"proxy-error-retry\":\"3\"}"),
-                Line(now.AddMinutes(-20), "INFO", "[rendezvous-health] registration_ok server=203.0.113.10"));
+                Line(now.AddMinutes(-20), "INFO", "[rendezvous-health] registration_result server=127.0.0.10:21116 transport=udp result=OK"));
             // The codec check writes the same log on every run: only its newest is kept.
             foreach (int minutes in new[] { 50, 40, 30 })
             {
@@ -126,7 +126,7 @@ namespace PrilaVia.Tests
             string message = code == "gpu" ? "d3d11 present error: dxgi_error_device_removed" : "connection reset by peer";
             string hit = Line(now.AddMinutes(hitMinutes), "ERROR", message);
             string[] lines = (stamped ? hit : message + "\n").Split('\n')
-                .Concat(Line(now.AddMinutes(registeredMinutes), "INFO", "UDP rendezvous registration succeeded").Split('\n')).ToArray();
+                .Concat(Line(now.AddMinutes(registeredMinutes), "INFO", "[health] registration_result server=127.0.0.10:21116 transport=udp result=OK").Split('\n')).ToArray();
 
             MilelixLogWindow.RuleCount counted = DiagnosticEngine.CountRuleHits(rule, lines, now);
 
