@@ -613,7 +613,7 @@ namespace PrilaVia
         /// NativeMilelixServiceSetup, and dorsandesk folders under the Program Files roots. Each
         /// source is wrapped in its own try, so a failure in one still lets the others run.
         /// </summary>
-        private static List<string> InstalledProgramFolders()
+        internal static List<string> InstalledProgramFolders()
         {
             List<string> folders = new List<string>();
             try
