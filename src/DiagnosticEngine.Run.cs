@@ -63,11 +63,13 @@ namespace PrilaVia
             run.RunFolder = Path.Combine(run.ReportsRoot, "run-" + run.StartedAt.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture));
             Directory.CreateDirectory(run.RunFolder);
             run.LogWindowEnd = run.StartedAt;
-            // In fresh mode the window opens at the cleanup moment; otherwise it reaches back the
-            // chosen number of days.
+            // The window reaches back the chosen number of days; in fresh mode it also reaches the
+            // cleanup moment, so the files the baseline measured stay in it and only their new
+            // bytes are read (BuildLogWorkItems).
             run.FreshLogScan = freshLogBaseline != null;
             run.FreshLogBaselineAt = freshLogBaseline == null ? (DateTime?)null : freshLogBaseline.CapturedAt;
-            run.LogWindowStart = freshLogBaseline == null ? run.StartedAt.AddDays(-logLookbackDays) : freshLogBaseline.CapturedAt;
+            run.LogWindowStart = run.StartedAt.AddDays(-logLookbackDays);
+            if (freshLogBaseline != null && freshLogBaseline.CapturedAt < run.LogWindowStart) run.LogWindowStart = freshLogBaseline.CapturedAt;
             Report(1, "در حال آماده‌سازی بررسی...");
             try
             {
