@@ -1,27 +1,101 @@
 /*
  * The client's servers: the built-in ID and relay lists, the live lists fetched from the
  * server-list address, and the client's option files that may name other servers.
+ * Settings: "ServerListUrl", the address of the live lists, which answers with JSON
+ * {"rendezvous":["host" or "host:port", ...],"relays":[...]}.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 
 namespace PrilaVia
 {
+    /// <summary>
+    /// The live server lists as the server-list address sends them.
+    /// </summary>
+    [DataContract]
     internal sealed class LiveServers
     {
+        [DataMember(Name = "rendezvous")]
         public List<string> Rendezvous = new List<string>();
+        [DataMember(Name = "relays")]
         public List<string> Relays = new List<string>();
     }
 
     internal static class MilelixServers
     {
-        internal static readonly string OpenRule = "";
-        internal static LiveServers FetchLive(int timeoutMs) { throw new NotImplementedException(); }
-        internal static bool IsKnownFiltered(string ip) { throw new NotImplementedException(); }
+        /// <summary>
+        /// What a firewall must let out for the client, as the rows name it.
+        /// </summary>
+        internal static readonly string OpenRule = "اتصال خروجی TCP به درگاه‌های 21115، 21116 و 21117 سرورهای درسان";
+
+        /// <summary>
+        /// The address of the live lists; a field, so a run can aim it elsewhere.
+        /// </summary>
+        internal static string ListUrl = MilelixNetworkSettings.Setting("ServerListUrl", "https://dorsandesk.example/api/servers");
+
+        // The ID and relay servers the client knows without the live lists; the three that do both
+        // stand in each list. Every address goes through the AddressMap setting.
+        private static readonly string[] IdCodes = { "203.0.113.1", "203.0.113.2", "203.0.113.3", "203.0.113.4", "203.0.113.5", "203.0.113.6", "203.0.113.10", "203.0.113.11", "203.0.113.12", "203.0.113.13" };
+        private static readonly string[] RelayCodes = { "203.0.113.7", "203.0.113.8", "203.0.113.9", "203.0.113.11", "203.0.113.12", "203.0.113.13" };
+
+        // Addresses that some internet providers filter from outside.
+        private static readonly string[] FilteredCodes = { "203.0.113.5", "203.0.113.6" };
+
+        internal static List<string> BuiltInIds()
+        {
+            return IdCodes.Select(MilelixNetworkSettings.Address).ToList();
+        }
+
+        internal static List<string> BuiltInRelays()
+        {
+            return RelayCodes.Select(MilelixNetworkSettings.Address).ToList();
+        }
+
+        /// <summary>
+        /// The live lists, or null when they do not arrive within the time or cannot be read.
+        /// </summary>
+        internal static LiveServers FetchLive(int timeoutMs)
+        {
+            string url = ListUrl;
+            Task<LiveServers> fetch = Task.Factory.StartNew(delegate
+            {
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.Timeout = timeoutMs;
+                request.ReadWriteTimeout = timeoutMs;
+                using (WebResponse response = request.GetResponse())
+                using (Stream body = response.GetResponseStream())
+                {
+                    // The serializer skips the field initialisers, so a missing list comes as null.
+                    LiveServers live = (LiveServers)new DataContractJsonSerializer(typeof(LiveServers)).ReadObject(body);
+                    live.Rendezvous = live.Rendezvous ?? new List<string>();
+                    live.Relays = live.Relays ?? new List<string>();
+                    return live;
+                }
+            });
+            try
+            {
+                // A name lookup is not bound by the request's timeout, so the wait bounds it all.
+                return fetch.Wait(timeoutMs) ? fetch.Result : null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        internal static bool IsKnownFiltered(string ip)
+        {
+            return FilteredCodes.Select(MilelixNetworkSettings.Address).Contains(ip);
+        }
     }
 
     internal sealed class AppConfigLocation
