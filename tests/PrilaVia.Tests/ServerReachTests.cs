@@ -1,5 +1,5 @@
 /*
- * Server reach: the check against listeners on 127.0.0.x, the live lists' fetch, and the rules the
+ * Server reach: the check against loopback listeners, the live lists' fetch, and the rules the
  * check rests on (endpoints, failing and moved addresses, firewall forms, route and trace output,
  * verdicts).
  */
