@@ -51,6 +51,7 @@ namespace PrilaVia.Tests
                 Assert.All(exchanges, l => Assert.Contains(verdict == "Ok" ? "-> RegisterPkResponse INVALID_ID_FORMAT x3" : "-> no reply in 3000 ms", l));
                 Assert.Equal("verdict: " + verdict, lines[section + 1 + exchanges.Count]);
                 Assert.Equal(level, row.Level.ToString());
+                Assert.Equal(DiagnosticLevel.Ok, Harness.Row(run, "دسترسی به سرورهای درسان‌دسک").Level);
                 Assert.Equal(verdict == "Ok", !row.Solution.Contains("server-reach.txt"));
             }
             finally

@@ -50,13 +50,15 @@ namespace PrilaVia.Tests
         }
 
         [Fact]
-        public void AllServersAnsweringGiveOkRowAndEvidence()
+        public void AllServersConnectingGiveSummaryRowAndEvidence()
         {
             string evidence;
             DiagnosticRun run = Reach(n => n == 14 ? "127.0.5.9" : "127.0.5.2", "[options]\nrelay-server = '127.0.5.2'\n", out evidence,
                 "127.0.5.2:21115", "127.0.5.2:21116", "127.0.5.2:21117");
             DiagnosticResult row = Harness.Row(run, Title);
-            Assert.Equal(DiagnosticLevel.Ok, row.Level);
+            // The plain listeners never answer the protocol exchange, so the summary tells that
+            // the replies are lost (the Ok summary with the stand-in is in ReplyProbeTests).
+            Assert.Equal(DiagnosticLevel.Info, row.Level);
             Assert.Contains("همهٔ 3 مقصد", row.Finding);
             Assert.Contains("127.0.5.2:21115 (127.0.5.2) Ok", evidence);
             Assert.Contains("NAT test / online check of 21116", evidence);
