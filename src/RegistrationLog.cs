@@ -83,7 +83,7 @@ namespace PrilaVia
 
     internal static class RegistrationLog
     {
-        private const string Product = "dalmeza\u200Cدسک";
+        private const string Product = "درسان\u200Cدسک";
         // The failures that mean the registration lapsed: the server forgets an ID whose refresh
         // fails a few times, the same count at which the rendezvous log rule starts to match.
         private const int LapseCount = 3;
@@ -213,7 +213,7 @@ namespace PrilaVia
 
         internal static string RejectedSolution(Version installed)
         {
-            return UpdateFirst(installed) + "تغییر اینترنت یا اجرای دوبارهٔ سرویس کمکی نمی‌کند؛ بسته گزارش را همراه شناسهٔ این رایانه برای پشتیبانی dalmeza بفرستید تا ثبت شناسه روی سرور اصلاح شود.";
+            return UpdateFirst(installed) + "تغییر اینترنت یا اجرای دوبارهٔ سرویس کمکی نمی‌کند؛ بسته گزارش را همراه شناسهٔ این رایانه برای پشتیبانی درسان بفرستید تا ثبت شناسه روی سرور اصلاح شود.";
         }
 
         internal static string NotRegisteredFinding(RegistrationScan scan)
@@ -333,7 +333,7 @@ namespace PrilaVia
         internal static string Steps()
         {
             return "فایروال یا آنتی‌ویروس این رایانه، یا مودم و شبکه، بسته‌های UDP برگشتی را حذف می‌کند. فایروال برنامه‌های امنیتی را یک بار خاموش کنید و با اینترنت دیگری (مثلاً اینترنت گوشی) آزمایش کنید؛ "
-                + "اگر با آن درست شد، شبکهٔ فعلی باید پاسخ UDP سرورهای dalmeza را راه دهد.";
+                + "اگر با آن درست شد، شبکهٔ فعلی باید پاسخ UDP سرورهای درسان را راه دهد.";
         }
     }
 }
