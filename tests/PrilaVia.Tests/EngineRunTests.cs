@@ -1,13 +1,16 @@
 /*
- * The engine's run as the window starts it, and the endpoint check against listeners on this
- * machine.
+ * The engine's run as the window starts it, the window itself, and the endpoint check against
+ * listeners on this machine.
  */
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace PrilaVia.Tests
@@ -65,6 +68,35 @@ namespace PrilaVia.Tests
                 udp.Close();
                 DiagnosticEngine.DefaultReportsRoot = null;
                 MilelixNetworkSettings.AddressMap = saved;
+            }
+        }
+        [Fact]
+        public void WindowRunsTheEngineAndShowsRowsAndFolder()
+        {
+            DiagnosticEngine.DefaultReportsRoot = Harness.TempFolder();
+            try
+            {
+                using (var window = new MainForm())
+                {
+                    window.Show();
+                    Button start = window.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "اجرا");
+                    TextBox folder = window.Controls.OfType<TextBox>().Single();
+                    start.PerformClick();
+                    var clock = Stopwatch.StartNew();
+                    while (folder.Text.Length == 0 && clock.Elapsed < TimeSpan.FromMinutes(2))
+                    {
+                        Application.DoEvents();
+                        Thread.Sleep(20);
+                    }
+                    Assert.True(File.Exists(Path.Combine(folder.Text, DiagnosticEngine.ReportFile)));
+                    ListView rows = window.Controls.OfType<ListView>().Single();
+                    Assert.NotEmpty(rows.Items);
+                    Assert.True(start.Enabled);
+                }
+            }
+            finally
+            {
+                DiagnosticEngine.DefaultReportsRoot = null;
             }
         }
     }
