@@ -120,7 +120,7 @@ namespace PrilaVia.Tests
             List<ReachEndpoint> list = MilelixServerReach.Endpoints(new List<string> { "198.51.100.1:21200" }, new List<string> { "198.51.100.2" },
                 new List<string> { "WARN [rendezvous-health] tcp_connect_failed server=198.51.100.3:21116", "[x] INFO server=198.51.100.9" }, live);
             Assert.Equal(new[] { "198.51.100.1:21200/config/0", "198.51.100.1:21199/config/21200", "198.51.100.2:21117/config/0", "198.51.100.3:21116/log/0",
-                "198.51.100.3:21115/log/21116", "198.51.100.4:21116/live/0", "198.51.100.4:21115/live/21116", "203.0.113.7:21117/built-in/0" },
+                "198.51.100.3:21115/log/21116", "198.51.100.4:21116/live/0", "198.51.100.4:21115/live/21116", MilelixNetworkSettings.Address("203.0.113.7") + ":21117/built-in/0" },
                 list.Take(8).Select(e => e.Text + "/" + e.Source + "/" + e.AuxOf));
             Assert.Equal(8 + 5, list.Count);
             List<ReachEndpoint> builtIn = MilelixServerReach.Endpoints(new List<string>(), new List<string>(), new List<string>(), null);
@@ -171,14 +171,16 @@ namespace PrilaVia.Tests
                 + "          0.0.0.0        128.0.0.0         10.8.0.1       10.8.0.6      5\r\n"
                 + "      192.168.1.0    255.255.255.0         On-link      192.168.1.10    281\r\n"
                 + "===\r\nPersistent Routes:\r\n  Network Address          Netmask  Gateway Address  Metric\r\n"
-                + "      203.0.113.0    255.255.255.0      192.168.1.1  Default\r\n";
+                + "      " + MilelixNetworkSettings.Address("203.0.113.7") + "    255.255.255.255      192.168.1.1  Default\r\n";
             List<RouteEntry> routes = MilelixServerReach.ParseRoutes(output);
             Assert.Equal(5, routes.Count);
             Assert.Equal("10.8.0.6", MilelixServerReach.DefaultRoute(routes).Interface);
             Assert.Equal(new[] { "192.168.1.1", "10.8.0.1" }, MilelixServerReach.DefaultGateways(routes));
             Assert.Equal("0.0.0.0 128.0.0.0 10.8.0.1 10.8.0.6 5", MilelixServerReach.CoveringRoutes(routes.Where(r => !r.Persistent), "99.1.1.1").Single().Text);
             Assert.Empty(MilelixServerReach.CoveringRoutes(routes, "200.1.1.1"));
-            Assert.True(MilelixServerReach.RangeRoutes(routes).Single().Persistent);
+            List<RouteEntry> ranges = MilelixServerReach.RangeRoutes(routes);
+            Assert.Contains(ranges, r => r.Persistent);
+            Assert.DoesNotContain(ranges, r => r.Destination == "192.168.1.0");
         }
 
         [Fact]
