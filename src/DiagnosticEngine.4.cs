@@ -294,7 +294,7 @@ namespace PrilaVia
         /// clamped to the file's current length in case the file shrank after the snapshot. With
         /// start 1,000, end 5,000 and a limit of 1,024, it reads bytes 3,976 to 5,000.
         /// </summary>
-        private static string ReadTailFromRange(string path, long startOffset, long endOffset, int maximumBytes)
+        internal static string ReadTailFromRange(string path, long startOffset, long endOffset, int maximumBytes)
         {
             // The shared read/write/delete mode lets the client keep writing to, or rotating, the
             // file while it is read.

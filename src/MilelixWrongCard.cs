@@ -13,7 +13,6 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace PrilaVia
@@ -126,20 +125,10 @@ namespace PrilaVia
             {
                 try
                 {
-                    using (var stream = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                    {
-                        long start = Math.Max(0L, stream.Length - maxBytes);
-                        stream.Seek(start, SeekOrigin.Begin);
-                        var bytes = new byte[stream.Length - start];
-                        int read = 0;
-                        int n;
-                        while (read < bytes.Length && (n = stream.Read(bytes, read, bytes.Length - read)) > 0)
-                        {
-                            read += n;
-                        }
-                        string[] split = new UTF8Encoding(false, false).GetString(bytes, 0, read).Split('\n');
-                        lines.AddRange(split.Skip(start > 0 ? 1 : 0).Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0));
-                    }
+                    // The file's length now decides whether its start was cut off.
+                    bool cut = file.Length > maxBytes;
+                    string[] split = DiagnosticEngine.ReadTailFromRange(file.FullName, 0L, long.MaxValue, maxBytes).Split('\n');
+                    lines.AddRange(split.Skip(cut ? 1 : 0).Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0));
                 }
                 catch (Exception)
                 {
