@@ -297,11 +297,12 @@ namespace PrilaVia
             return match.Success ? match.Groups[1].Value : null;
         }
 
-        /// <summary>"1.2.3" or "1.2.3-beta" as a Version, or null.</summary>
+        /// <summary>"1.2.3" or "1.2.3-beta" as a Version of four parts, as the engine reads the
+        /// installed one, or null.</summary>
         internal static Version ParseVersion(string text)
         {
             Version version;
-            return Version.TryParse(Regex.Match(text ?? "", @"^\d+(\.\d+){1,3}").Value, out version) ? version : null;
+            return DiagnosticEngine.TryParseMilelixVersion(text, out version) ? version : null;
         }
 
         /// <summary>A time as rows and technical entries show it; "-" for none.</summary>
