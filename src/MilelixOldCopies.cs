@@ -127,7 +127,7 @@ namespace PrilaVia
         private static Version Parse(CopyCandidate copy)
         {
             Version version;
-            return Version.TryParse(copy.Version ?? "", out version) ? version : null;
+            return DiagnosticEngine.TryParseMilelixVersion(copy.Version, out version) ? version : null;
         }
     }
 
