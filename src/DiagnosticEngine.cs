@@ -372,9 +372,10 @@ internal static FileInfo LiveInfo(FileInfo file)
             }
         }
 /// <summary>
-/// Flattens the path relative to the first matching root into one name. For example, sub\a.log
-/// under the user folder becomes "sub-a.log", and the same path under a service folder becomes
-/// "service-sub-a.log". A file outside every root keeps its bare name.
+/// Flattens the path relative to the first matching root, split on the platform's separator, into
+/// one name. For example, sub\a.log (sub/a.log off Windows) under the user folder becomes
+/// "sub-a.log", and the same path under a service folder becomes "service-sub-a.log". A file
+/// outside every root keeps its bare name.
 /// </summary>
 internal static string LogOutputName(string userFolder, FileInfo log)
         {
@@ -382,14 +383,14 @@ internal static string LogOutputName(string userFolder, FileInfo log)
             var roots = new[] { userFolder }.Concat(ServiceLogFolders());
             foreach (var root in roots)
             {
-                var trimmedRoot = root.TrimEnd('\\');
-                if (!full.StartsWith(trimmedRoot + "\\", StringComparison.OrdinalIgnoreCase))
+                var trimmedRoot = root.TrimEnd(Path.DirectorySeparatorChar);
+                if (!full.StartsWith(trimmedRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
                 var relative = full.Substring(trimmedRoot.Length + 1);
                 var prefix = root == userFolder ? "" : "service-";
-                return prefix + relative.Replace('\\', '-');
+                return prefix + relative.Replace(Path.DirectorySeparatorChar, '-');
             }
             return log.Name;
         }

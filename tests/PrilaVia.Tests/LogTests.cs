@@ -48,10 +48,13 @@ namespace PrilaVia.Tests
             string root = Harness.TempFolder();
             string logs = Path.Combine(root, "log");
             DateTime now = DateTime.Now;
-            Write(logs, "dorsandesk_rCURRENT.log", now.AddMinutes(-10),
+            string main = Write(logs, "dorsandesk_rCURRENT.log", now.AddMinutes(-10),
                 Line(now.AddHours(-5), "ERROR", "d3d11 present error: dxgi_error_device_removed"),
                 Line(now.AddMinutes(-40), "ERROR", "connect 203.0.113.10:21116: connection refused"),
                 Line(now.AddMinutes(-10), "ERROR", "read from peer: connection reset by peer"));
+            // A log of the same name in a subfolder gets its own copy.
+            string sideLog = Write(logs, Path.Combine("cm", "dorsandesk_rCURRENT.log"), now.AddMinutes(-15),
+                Line(now.AddMinutes(-15), "INFO", "connection manager started"));
             // A settings echo names a proxy error but records no event.
             Write(logs, Path.Combine("server", "server_rCURRENT.log"), now.AddMinutes(-20),
                 Line(now.AddMinutes(-25), "WARN", "options: {\"proxy-url\":\"http://10.0.0.1:8080\",\"proxy-error-retry\":\"3\"}"),
@@ -69,14 +72,17 @@ namespace PrilaVia.Tests
 
             DiagnosticRun run = Harness.Checks(Engine(root, logs), "TestLogs");
 
-            Assert.StartsWith("4 فایل از 5 فایل", Row(run, "آماده‌سازی لاگ‌ها", DiagnosticLevel.Ok).Finding);
+            Assert.StartsWith("5 فایل از 6 فایل", Row(run, "آماده‌سازی لاگ‌ها", DiagnosticLevel.Ok).Finding);
             Row(run, "تازگی لاگ", DiagnosticLevel.Ok);
             Row(run, "قطع‌شدن ارتباط در لاگ", DiagnosticLevel.Warning);
             Row(run, "خطای کارت گرافیک یا درایور در لاگ (در گذشته)", DiagnosticLevel.Info);
             Row(run, "ردشدن اتصال در لاگ (قطع کوتاه، برطرف شد)", DiagnosticLevel.Info);
             Assert.DoesNotContain(run.Results, r => r.Title.StartsWith("خطای پروکسی", StringComparison.Ordinal));
-            Assert.Equal(new[] { "codec-30.log", "dorsandesk_r2020-01-01.log", "dorsandesk_rCURRENT.log", "server_rCURRENT.log" },
-                Directory.GetFiles(Path.Combine(run.RunFolder, "logs")).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+            string copies = Path.Combine(run.RunFolder, "logs");
+            Assert.Equal(new[] { "check-hwcodec-config-codec-30.log", "cm-dorsandesk_rCURRENT.log", "dorsandesk_r2020-01-01.log", "dorsandesk_rCURRENT.log", "server-server_rCURRENT.log" },
+                Directory.GetFiles(copies).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(File.ReadAllText(main), File.ReadAllText(Path.Combine(copies, "dorsandesk_rCURRENT.log")));
+            Assert.Equal(File.ReadAllText(sideLog), File.ReadAllText(Path.Combine(copies, "cm-dorsandesk_rCURRENT.log")));
             Assert.Contains(run.Technical, t => t.Name.Contains("hwcodec") && t.Value == "2");
             Assert.Contains(run.Technical, t => t.Value.Contains("dorsandesk_r2020-01-01.log") && t.Value.Contains("Reason=identity"));
         }
