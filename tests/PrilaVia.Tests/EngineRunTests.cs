@@ -1,6 +1,6 @@
 /*
  * The engine's run as the window starts it, the window itself, and the endpoint check against
- * listeners on this machine.
+ * listeners on this machine, also with «اتصال مستقیم به اینترنت» on.
  */
 using System;
 using System.Collections.Generic;
@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
@@ -25,7 +26,7 @@ namespace PrilaVia.Tests
             DiagnosticRun run = engine.Run(null);
             string report = File.ReadAllText(Path.Combine(run.RunFolder, DiagnosticEngine.ReportFile));
             Assert.Contains("[Warning] پوشه لاگ", report);
-            Assert.Contains("== Technical ==", report);
+            Assert.Contains("[Error] ارتباط با همه مقاصد TCP قطع است", report);
         }
 
         [Fact]
@@ -70,6 +71,41 @@ namespace PrilaVia.Tests
                 MilelixNetworkSettings.AddressMap = saved;
             }
         }
+
+        [Fact]
+        public void DirectInternetBindsToTheAdapterWithTheDefaultGateway()
+        {
+            // This machine's own pick: the first adapter up, not loopback or tunnel, with an IPv4
+            // address and gateway.
+            var card = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback
+                    && n.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
+                .Select(n => new
+                {
+                    n.Name,
+                    Gateway = n.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork && !g.Address.Equals(IPAddress.Any)),
+                    Address = n.GetIPProperties().UnicastAddresses.Select(u => u.Address).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)
+                })
+                .FirstOrDefault(n => n.Gateway && n.Address != null);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            try
+            {
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                UnifiedDirect.Configure(true);
+                DiagnosticRun run = Harness.Checks(new DiagnosticEngine("127.0.0.1", port, 500, Harness.TempFolder(), null), "TestNetwork");
+                string used = Harness.Row(run, "اتصال ابزار").Finding;
+                if (card == null) Assert.Contains("کارت شبکهٔ فیزیکی با دروازهٔ خروجی پیدا نشد", used);
+                else Assert.Contains("«" + card.Name + "» با نشانی " + card.Address, used);
+                Assert.Equal(DiagnosticLevel.Ok, Harness.Row(run, "TCP سرور آزمایشی — 127.0.0.1:" + port).Level);
+            }
+            finally
+            {
+                listener.Stop();
+                UnifiedDirect.Configure(false);
+            }
+        }
+
         [Fact]
         public void WindowRunsTheEngineAndShowsRowsAndFolder()
         {

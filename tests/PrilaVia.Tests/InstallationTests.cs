@@ -2,7 +2,8 @@
  * Installed copies and Windows state: installations from made Uninstall keys in Mono's registry
  * (HKCU under ~/.mono/registry, HKLM under /etc/mono/registry or MONO_REGISTRY_PATH), the broken
  * install, the portable leftover, the firewall profile keys, system events, name resolution, the
- * service override and the UDP replies of the client's log.
+ * service override, the UDP replies of the client's log, the Windows proxy, protected players
+ * running and the free space of the reports' drive.
  */
 using System;
 using System.Collections.Generic;
@@ -11,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
@@ -261,6 +263,56 @@ namespace PrilaVia.Tests
             string summary = Harness.Row(run, "جمع‌بندی پاسخ UDP").Finding;
             Assert.Contains("پاسخ‌دار 1 (1 از روی لاگ", summary);
             Assert.Contains("بی‌پاسخ و نامشخص 1", summary);
+        }
+
+        [Theory]
+        [InlineData(1, "", "", "Warning", "نشانی سرور پروکسی خالی است")]
+        [InlineData(1, "127.0.0.1:8080", "http://127.0.0.1/proxy.pac", "Info", "پروکسی دستی یا فایل تنظیم خودکار پروکسی برای حساب فعلی ویندوز فعال است")]
+        [InlineData(0, null, null, "Ok", "فعال نیست")]
+        public void WindowsProxyRowFollowsTheUsersInternetSettings(int enable, string server, string pac, string level, string said)
+        {
+            using (var settings = new MadeKey(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
+            {
+                if (enable == 1) settings.Key.SetValue("ProxyEnable", enable);
+                if (server != null) settings.Key.SetValue("ProxyServer", server);
+                if (pac != null) settings.Key.SetValue("AutoConfigURL", pac);
+                DiagnosticResult row = Harness.Row(Harness.Checks(Engine(), "TestProxy"), "پروکسی ویندوز");
+                Assert.Equal(level, row.Level.ToString());
+                Assert.Contains(said, row.Finding);
+            }
+        }
+
+        [Fact]
+        public void RunningProtectedPlayerIsNamed()
+        {
+            string player = Path.Combine(Harness.TempFolder(), "spotplayer");
+            File.Copy("/bin/sleep", player);
+            using (Process running = Process.Start(new ProcessStartInfo(player, "60") { UseShellExecute = false }))
+            {
+                try
+                {
+                    DiagnosticResult row = Harness.Row(Harness.Checks(Engine(), "TestProtectedPlayers"), DiagnosticEngine.ProtectedPlayerStage);
+                    Assert.Equal(DiagnosticLevel.Info, row.Level);
+                    Assert.Contains("«spotplayer»", row.Finding);
+                }
+                finally
+                {
+                    running.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void StorageRowFollowsTheReportsDrive()
+        {
+            string root = Harness.TempFolder();
+            var drive = new DriveInfo(Path.GetPathRoot(root));
+            long before = drive.AvailableFreeSpace / (1024L * 1024L);
+            DiagnosticResult row = Harness.Row(Harness.Checks(new DiagnosticEngine("127.0.0.1", 1, 500, root, null), "TestStorage"), "فضای ذخیره‌سازی");
+            long after = drive.AvailableFreeSpace / (1024L * 1024L);
+            long reported = long.Parse(Regex.Match(row.Finding, @"\d+").Value);
+            Assert.InRange(reported, Math.Min(before, after), Math.Max(before, after));
+            Assert.Equal(reported < 200 ? DiagnosticLevel.Error : reported < 1024 ? DiagnosticLevel.Warning : DiagnosticLevel.Ok, row.Level);
         }
     }
 }

@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using Xunit;
 
 namespace PrilaVia.Tests
@@ -145,32 +144,6 @@ namespace PrilaVia.Tests
             Assert.Equal(DiagnosticLevel.Info, Harness.Row(run, "نسخهٔ دستگاه مقصد 444").Level);
             // Up to date, only off, or older than the window: no row.
             Assert.Equal(2, run.Results.Count(r => r.Title.StartsWith("نسخهٔ دستگاه مقصد")));
-        }
-
-        [Fact]
-        public void SilentUdpEndpointAnsweredInTheLogBecomesConnected()
-        {
-            using (var silent = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.4"), 0)))
-            {
-                int port = ((IPEndPoint)silent.Client.LocalEndPoint).Port;
-                var endpoints = new List<ServerEndpoint>
-                {
-                    new ServerEndpoint { ServerKind = "سرور آزمایشی", Address = "127.0.0.1", Port = 1, Protocol = EndpointProtocol.Tcp },
-                    new ServerEndpoint { ServerKind = "سرور آزمایشی", Address = "127.0.0.4", Port = port, Protocol = EndpointProtocol.Udp }
-                };
-                var engine = (DiagnosticEngine)typeof(DiagnosticEngine).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance)
-                    .First(c => c.GetParameters().Length == 6 && c.GetParameters()[0].ParameterType == typeof(List<ServerEndpoint>))
-                    .Invoke(new object[] { endpoints, 400, Harness.TempFolder(), null, 1, null });
-                DiagnosticRun run = Harness.Begin(engine);
-                Harness.Call(engine, "TestServerEndpoints");
-                DiagnosticResult summary = Harness.Row(run, "جمع‌بندی پاسخ UDP");
-                string before = summary.Finding;
-                run.Registration = RegistrationLog.Parse(Log("[health] registration_result server=127.0.0.4:" + port + " transport=udp result=OK"));
-                Harness.Call(engine, "ApplyUdpLogEvidence");
-                Assert.Equal(EndpointConnectionState.Connected, run.EndpointProbes.Single(p => p.Endpoint.Protocol == EndpointProtocol.Udp).ConnectionState);
-                Assert.NotEqual(before, summary.Finding);
-                Assert.Equal(DiagnosticLevel.Ok, summary.Level);
-            }
         }
     }
 }

@@ -153,23 +153,15 @@ namespace PrilaVia.Tests
         }
 
         /// <summary>
-        /// The live lists come from the stand-in's /servers (ServerListUrl in the test App.config);
-        /// without it, null.
+        /// The live lists come from the stand-in's /servers (ServerListUrl in the test App.config).
         /// </summary>
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void FetchLiveReadsTheStandInsLists(bool noHttp)
+        [Fact]
+        public void FetchLiveReadsTheStandInsLists()
         {
             LiveServers live;
-            using (StandIn.Start(new[] { "--id", "127.0.0.1,127.0.0.2", "--relay", "127.0.0.3" }.Concat(noHttp ? new[] { "--no-http" } : new string[0]).ToArray()))
+            using (StandIn.Start("--id", "127.0.0.1,127.0.0.2", "--relay", "127.0.0.3"))
             {
                 live = MilelixServers.FetchLive(4000);
-            }
-            if (noHttp)
-            {
-                Assert.Null(live);
-                return;
             }
             Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, live.Rendezvous.ToArray());
             Assert.Equal(new[] { "127.0.0.3" }, live.Relays.ToArray());

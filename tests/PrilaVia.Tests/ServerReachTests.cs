@@ -208,23 +208,23 @@ namespace PrilaVia.Tests
         }
 
         [Theory]
-        [InlineData("rule", "192.168.1.1 203.0.113.5", null, "ThisPc")]
-        [InlineData("vpn", "192.168.1.1 203.0.113.5", null, "ThisPc")]
-        [InlineData("", "!", null, "ThisPc")]
-        [InlineData("", "192.168.1.1 62.1.1.1 203.0.113.5", null, "Server")]
-        [InlineData("", "192.168.1.1 * *", "192.168.1.1 62.1.1.1 198.51.100.14", "Network")]
-        [InlineData("", "192.168.1.1 62.1.1.1 * *", "192.168.1.1 62.1.1.1 198.51.100.14", "Provider")]
-        [InlineData("", "192.168.1.1 62.1.1.1 * *", null, "Provider")]
-        [InlineData("", "192.168.1.1 62.1.1.1 80.2.2.2 * *", "192.168.1.1 62.1.1.1 198.51.100.14", "Server")]
-        [InlineData("", null, null, "Unknown")]
-        public void DecidePlacesTheBlock(string local, string hops, string reference, string place)
+        [InlineData("rule", "192.168.1.1 203.0.113.5", null, "ThisPc", "قانون فایروال ویندوز «x»")]
+        [InlineData("vpn", "192.168.1.1 203.0.113.5", null, "ThisPc", "مسیر پیش‌فرض از VPN")]
+        [InlineData("", "!", null, "ThisPc", "ارسال بسته از همین رایانه ناموفق بود")]
+        [InlineData("", "192.168.1.1 62.1.1.1 203.0.113.5", null, "Server", "مشکل از سمت سرور است")]
+        [InlineData("", "192.168.1.1 * *", "192.168.1.1 62.1.1.1 198.51.100.14", "Network", "شبکهٔ محل")]
+        [InlineData("", "192.168.1.1 62.1.1.1 * *", "192.168.1.1 62.1.1.1 198.51.100.14", "Provider", "شبکهٔ اینترنت‌دهنده (62.1.1.1)")]
+        [InlineData("", "192.168.1.1 62.1.1.1 * *", null, "Provider", "شبکهٔ اینترنت‌دهنده (62.1.1.1)")]
+        [InlineData("", "192.168.1.1 62.1.1.1 80.2.2.2 * *", "192.168.1.1 62.1.1.1 198.51.100.14", "Server", "مشکل از سمت سرور است")]
+        [InlineData("", null, null, "Unknown", "محل مسدودی از این رایانه معلوم نشد")]
+        public void DecidePlacesTheBlock(string local, string hops, string reference, string place, string said)
         {
             var facts = new ReachFacts { Ip = "203.0.113.5", DefaultRouteViaVpn = local == "vpn", DefaultGateways = { "192.168.1.1" },
                 Trace = hops == null ? null : Trace("203.0.113.5", hops), Reference = reference == null ? null : Trace("198.51.100.14", reference) };
             if (local == "rule") facts.FirewallBlocks.Add(new ReachFirewallRule { Name = "x", RemoteAddresses = "203.0.113.0/24" });
             ReachVerdict verdict = MilelixServerReach.Decide(facts);
             Assert.Equal(place, verdict.Place.ToString());
-            Assert.False(string.IsNullOrEmpty(MilelixServerReach.Finding(facts, verdict)));
+            Assert.Contains(said, MilelixServerReach.Finding(facts, verdict));
         }
 
         [Theory]
