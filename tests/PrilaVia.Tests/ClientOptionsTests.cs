@@ -38,7 +38,7 @@ namespace PrilaVia.Tests
                 Directory.CreateDirectory(folder);
                 foreach (var file in files ?? new Dictionary<string, string>())
                     File.WriteAllText(Path.Combine(folder, file.Key), file.Value);
-                return Harness.Checks(new DiagnosticEngine("127.0.0.1", 1, 500, Harness.TempFolder(), null), checks);
+                return Harness.Checks(Harness.Engine(), checks);
             }
             finally
             {
@@ -250,7 +250,7 @@ namespace PrilaVia.Tests
         [Fact]
         public void WrongCardCheckListsTheAdaptersOfThisComputer()
         {
-            DiagnosticRun run = Harness.Checks(new DiagnosticEngine("127.0.0.1", 1, 500, Harness.TempFolder(), null), "TestWrongCard");
+            DiagnosticRun run = Harness.Checks(Harness.Engine(), "TestWrongCard");
             Assert.DoesNotContain(run.Technical, t => t.Name == "فهرست کارت‌های شبکه خوانده نشد" || t.Name == "بررسی کارت شبکهٔ سرویس کامل نشد");
             Assert.Equal(NetworkInterface.GetAllNetworkInterfaces().Count(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback),
                 run.Technical.Count(t => t.Name == "کارت شبکه"));

@@ -22,6 +22,15 @@ namespace PrilaVia.Tests
         }
 
         /// <summary>
+        /// An engine with its reports under a new temporary folder and the client's own log
+        /// folders, as the window's engine reads them.
+        /// </summary>
+        internal static DiagnosticEngine Engine()
+        {
+            return new DiagnosticEngine("127.0.0.1", 1, 500, TempFolder(), null);
+        }
+
+        /// <summary>
         /// Begins a run, calls the named private checks in order, finishes the run and returns it.
         /// </summary>
         internal static DiagnosticRun Checks(DiagnosticEngine engine, params string[] checks)

@@ -73,11 +73,6 @@ namespace PrilaVia.Tests
             return folder;
         }
 
-        private static DiagnosticEngine Engine()
-        {
-            return new DiagnosticEngine("127.0.0.1", 1, 500, Harness.TempFolder(), null);
-        }
-
         [Fact]
         public void InstallationsListedWithNewestVersion()
         {
@@ -85,7 +80,7 @@ namespace PrilaVia.Tests
             using (Entry("درسان‌دسک", "1.10.0", AppFolder(true)))
             using (Entry("dorsandesk", "9.9.9", null, uninstall: @"""C:\Program Files\Google\Chrome\Application\chrome.exe"" --uninstall-app-id=abc"))
             {
-                DiagnosticRun run = Harness.Checks(Engine(), "TestBrokenInstall");
+                DiagnosticRun run = Harness.Checks(Harness.Engine(), "TestBrokenInstall");
                 Assert.Equal(new Version(1, 10, 0, 0), run.InstalledVersion);
                 string listed = string.Join("\n", run.Technical.Where(t => t.Name == "نسخه نصب‌شده").Select(t => t.Value).ToArray());
                 Assert.Contains("Version=1.2.3", listed);
@@ -104,7 +99,7 @@ namespace PrilaVia.Tests
         {
             using (Entry("dorsandesk", "2.0.1", withLocation ? AppFolder(false) : null, msi))
             {
-                DiagnosticResult row = Harness.Row(Harness.Checks(Engine(), "TestBrokenInstall"), DiagnosticEngine.BrokenInstallStage);
+                DiagnosticResult row = Harness.Row(Harness.Checks(Harness.Engine(), "TestBrokenInstall"), DiagnosticEngine.BrokenInstallStage);
                 Assert.Equal(warned, row != null);
                 if (warned)
                 {
@@ -126,9 +121,9 @@ namespace PrilaVia.Tests
                 string folder = Path.Combine(data, "dorsandesk");
                 Directory.CreateDirectory(folder);
                 File.WriteAllText(Path.Combine(folder, "dorsandesk.exe"), "");
-                Assert.NotNull(Harness.Row(Harness.Checks(Engine(), "TestPortableLeftover"), PortableRow));
+                Assert.NotNull(Harness.Row(Harness.Checks(Harness.Engine(), "TestPortableLeftover"), PortableRow));
                 using (Entry("dorsandesk", "1.0.0", "\"" + folder + Path.DirectorySeparatorChar + "\""))
-                    Assert.Null(Harness.Row(Harness.Checks(Engine(), "TestPortableLeftover"), PortableRow));
+                    Assert.Null(Harness.Row(Harness.Checks(Harness.Engine(), "TestPortableLeftover"), PortableRow));
             }
             finally
             {
@@ -194,7 +189,7 @@ namespace PrilaVia.Tests
             for (int i = 0; i < saved.Length; i++) MilelixScanFacts.DnsNames[i] = "localhost";
             try
             {
-                DiagnosticResult row = Harness.Row(Harness.Checks(Engine(), "TestDnsNames"), "تبدیل نام سرورهای درسان (DNS)");
+                DiagnosticResult row = Harness.Row(Harness.Checks(Harness.Engine(), "TestDnsNames"), "تبدیل نام سرورهای درسان (DNS)");
                 Assert.Equal(DiagnosticLevel.Ok, row.Level);
             }
             finally
@@ -229,7 +224,7 @@ namespace PrilaVia.Tests
         [InlineData(false, false, DiagnosticEngine.PortableTitle, false)]
         public void ServiceOverrideDrivesLogServiceRow(bool running, bool installed, string title, bool error)
         {
-            DiagnosticEngine engine = Engine();
+            DiagnosticEngine engine = Harness.Engine();
             engine.ServiceRunningOverride = running;
             engine.ServiceInstalledOverride = installed;
             DiagnosticRun run = Harness.Begin(engine);
@@ -241,7 +236,7 @@ namespace PrilaVia.Tests
         [Fact]
         public void LogRepliesSettleSilentUdpProbes()
         {
-            DiagnosticEngine engine = Engine();
+            DiagnosticEngine engine = Harness.Engine();
             DiagnosticRun run = Harness.Begin(engine);
             run.Registration = new RegistrationScan();
             run.Registration.UdpReplies["127.0.0.10"] = DateTime.Now.AddHours(-1);
@@ -276,7 +271,7 @@ namespace PrilaVia.Tests
                 if (enable == 1) settings.Key.SetValue("ProxyEnable", enable);
                 if (server != null) settings.Key.SetValue("ProxyServer", server);
                 if (pac != null) settings.Key.SetValue("AutoConfigURL", pac);
-                DiagnosticResult row = Harness.Row(Harness.Checks(Engine(), "TestProxy"), "پروکسی ویندوز");
+                DiagnosticResult row = Harness.Row(Harness.Checks(Harness.Engine(), "TestProxy"), "پروکسی ویندوز");
                 Assert.Equal(level, row.Level.ToString());
                 Assert.Contains(said, row.Finding);
             }
@@ -291,7 +286,7 @@ namespace PrilaVia.Tests
             {
                 try
                 {
-                    DiagnosticResult row = Harness.Row(Harness.Checks(Engine(), "TestProtectedPlayers"), DiagnosticEngine.ProtectedPlayerStage);
+                    DiagnosticResult row = Harness.Row(Harness.Checks(Harness.Engine(), "TestProtectedPlayers"), DiagnosticEngine.ProtectedPlayerStage);
                     Assert.Equal(DiagnosticLevel.Info, row.Level);
                     Assert.Contains("«spotplayer»", row.Finding);
                 }

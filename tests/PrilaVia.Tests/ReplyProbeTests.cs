@@ -33,7 +33,7 @@ namespace PrilaVia.Tests
                 DiagnosticRun run;
                 using (StandIn.Start(options.Split(' ')))
                 {
-                    run = Harness.Checks(new DiagnosticEngine("127.0.0.1", 1, 500, Harness.TempFolder(), null), "TestServerReach");
+                    run = Harness.Checks(Harness.Engine(), "TestServerReach");
                 }
                 string[] lines = File.ReadAllLines(Path.Combine(run.RunFolder, DiagnosticEngine.ReachEvidenceFile));
                 DiagnosticResult row = Harness.Row(run, ReplyRow);
