@@ -22,6 +22,7 @@ namespace PrilaVia
         /// <summary>The relay servers ("host:port") the connections used, the most recent first.</summary>
         public readonly List<string> RelayServers = new List<string>();
 
+        /// <summary>Reads the [connect-summary] lines of the text (see the header).</summary>
         internal static ConnectionPathSummary Parse(string text)
         {
             var path = new ConnectionPathSummary();
@@ -76,6 +77,7 @@ namespace PrilaVia
             return FreshRepairPlanner.Digits(value.ToString("0.#", CultureInfo.InvariantCulture).Replace('.', '٫')) + " ثانیه";
         }
 
+        /// <summary>The summary as one technical entry.</summary>
         public string Technical()
         {
             return "Connections=" + Connections + "; MedianSeconds=" + MedianSeconds.ToString("0.###", CultureInfo.InvariantCulture)
@@ -92,6 +94,7 @@ namespace PrilaVia
             return Digits(number.ToString(CultureInfo.InvariantCulture));
         }
 
+        /// <summary>The text with its digits 0–9 written as Persian digits.</summary>
         internal static string Digits(string text)
         {
             return new string(text.Select(c => c >= '0' && c <= '9' ? (char)('۰' + (c - '0')) : c).ToArray());

@@ -150,6 +150,9 @@ namespace PrilaVia
             return results.OrderBy(item => item.Impact).ThenBy(item => item.Number).ToList();
         }
 
+        /// <summary>
+        /// Records a row and hands it to the progress callback under the current section.
+        /// </summary>
         private void Add(DiagnosticLevel level, string title, string finding, string solution, int impact,
             string guideImage = null, string guideText = null, bool showGuide = false,
             DiagnosticActionKind actionKind = DiagnosticActionKind.None, string actionLabel = null,
@@ -188,11 +191,16 @@ namespace PrilaVia
             }
         }
 
+        /// <summary>A new section: its percent and status text, without a row.</summary>
         private void Report(int percent, string message)
         {
             Report(percent, message, null);
         }
 
+        /// <summary>
+        /// Makes the percent the current section and hands the text, and the row when there is one,
+        /// to the progress callback.
+        /// </summary>
         private void Report(int percent, string message, DiagnosticResult result)
         {
             currentSection = percent;

@@ -135,6 +135,9 @@ namespace PrilaVia
             get { return ServerKind + " " + AddressAndPort + " (" + Protocol.ToString().ToUpperInvariant() + ")"; }
         }
 
+        /// <summary>
+        /// A separate copy, so what a run stores does not change with the settings' endpoint.
+        /// </summary>
         public ServerEndpoint Copy()
         {
             return new ServerEndpoint { ServerKind = ServerKind, Address = Address, Port = Port, Protocol = Protocol };

@@ -122,6 +122,7 @@ namespace PrilaVia
             { "001C42", "Parallels" }, { "00163E", "Xen" }
         };
 
+        /// <summary>Judges the cards of this computer.</summary>
         internal static CloneMacState Assess(NativeCloneMacOps ops)
         {
             return Assess(ops.Cards());

@@ -118,6 +118,7 @@ namespace PrilaVia
             public string Control;
         }
 
+        /// <summary>One rule of the table below.</summary>
         private static Rule R(string option, string defaultValue, string value, DiagnosticLevel level, string title, string finding, string control)
         {
             return new Rule { Option = option, Default = defaultValue, Value = value, Level = level, Title = title, Finding = finding, Control = control };

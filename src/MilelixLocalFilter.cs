@@ -44,11 +44,13 @@ namespace PrilaVia
             return ReachBlock.None;
         }
 
+        /// <summary>Error when one place blocks every server, Ok otherwise.</summary>
         internal static DiagnosticLevel Level(ReachBlock block)
         {
             return block == ReachBlock.None ? DiagnosticLevel.Ok : DiagnosticLevel.Error;
         }
 
+        /// <summary>The row's finding for the place that blocks every server.</summary>
         internal static string Finding(ReachBlock block, LocalFilterFacts local, List<ReachProbe> probes)
         {
             string head = "هیچ‌یک از " + probes.Count + " مقصد سرورهای درسان (شناسه و رله) از این رایانه وصل نشد";
@@ -65,6 +67,7 @@ namespace PrilaVia
             }
         }
 
+        /// <summary>The row's steps for that place; empty when there is none.</summary>
         internal static string Steps(ReachBlock block, LocalFilterFacts local)
         {
             switch (block)
@@ -99,6 +102,7 @@ namespace PrilaVia
             return b.ToString();
         }
 
+        /// <summary>The filtering programs found; none without facts.</summary>
         private static string[] Suspects(LocalFilterFacts local)
         {
             return local == null ? new string[0] : local.Suspects.ToArray();

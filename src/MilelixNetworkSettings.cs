@@ -56,6 +56,7 @@ namespace PrilaVia
             return string.IsNullOrWhiteSpace(value) ? fallback : value.Trim();
         }
 
+        /// <summary>The pairs of an AddressMap text; a pair without both sides is skipped.</summary>
         internal static Dictionary<string, string> ParseMap(string text)
         {
             var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -141,11 +142,13 @@ namespace PrilaVia
                 || error.SocketErrorCode == SocketError.NetworkDown);
         }
 
+        /// <summary>Whether the socket went out bound to the picked adapter's address.</summary>
         internal static bool IsBound(Socket socket)
         {
             return Enabled && source != null && socket != null && socket.IsBound;
         }
 
+        /// <summary>Counts a probe repeated without the bound address.</summary>
         internal static void NoteFallback()
         {
             Interlocked.Increment(ref fallbacks);
@@ -170,6 +173,10 @@ namespace PrilaVia
                 + (fallbacks > 0 ? "؛ " + fallbacks + " آزمون به‌علت خطای این کارت بدون آن تکرار شد." : ".");
         }
 
+        /// <summary>
+        /// The picked adapter's address, picked once a run; null when none qualifies or the
+        /// adapters cannot be read.
+        /// </summary>
         private static IPAddress Source()
         {
             lock (pickLock)

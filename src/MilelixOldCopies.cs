@@ -124,6 +124,7 @@ namespace PrilaVia
                 + "یکدیگر را کنار می‌زنند؛ اتصال‌ها قطع و وصل می‌شود و تنظیماتی که در یکی می‌دهید در دیگری دیده نمی‌شود.";
         }
 
+        /// <summary>The copy's version as the engine reads versions; null when it has none.</summary>
         private static Version Parse(CopyCandidate copy)
         {
             Version version;

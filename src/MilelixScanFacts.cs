@@ -83,6 +83,7 @@ namespace PrilaVia
             return "ویندوز این رویدادها را ثبت کرده است: " + string.Join("؛ ", parts.ToArray()) + ".";
         }
 
+        /// <summary>The newest record's time, as rows show it.</summary>
         private static string Stamp(List<SystemEventRecord> records)
         {
             return records.Max(r => r.Time).ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
@@ -127,6 +128,7 @@ namespace PrilaVia
             return hasProgram && !installedFolders.Any(installed => string.Equals(FullFolder(installed), FullFolder(folder), StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>The folder as a full path without a closing separator.</summary>
         private static string FullFolder(string folder)
         {
             return Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);

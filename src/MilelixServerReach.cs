@@ -267,11 +267,13 @@ namespace PrilaVia
             }).ToList();
         }
 
+        /// <summary>The row title for an address that only the logs name.</summary>
         internal static string MovedStage(string ip)
         {
             return "نشانی قدیمی سرور درسان " + ip;
         }
 
+        /// <summary>The row finding for an address that only the logs name.</summary>
         internal static string MovedFinding(string ip)
         {
             return "نشانی " + ip + " فقط در لاگ‌های روز گذشتهٔ درسان‌دسک آمده و در تنظیمات و فهرست کنونی سرورهای درسان نیست؛ سرور جابه‌جا شده و وصل نشدن به آن اثری ندارد.";
@@ -324,6 +326,7 @@ namespace PrilaVia
             return 0;
         }
 
+        /// <summary>The row title for one failing server address.</summary>
         internal static string Stage(string ip)
         {
             return "دسترسی به سرور درسان " + ip;
@@ -511,6 +514,7 @@ namespace PrilaVia
             return Regex.IsMatch(text ?? "", @"vpn|wireguard|wintun|tap-win|openvpn|anyconnect|globalprotect|pangp|forti|zerotier|tailscale|hamachi|softether|nordlynx|cloudflare warp|psiphon|v2ray|sing-box|\btun\d*\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
 
+        /// <summary>An active route to 0.0.0.0/0.</summary>
         private static bool IsDefault(RouteEntry r)
         {
             return !r.Persistent && r.Destination == "0.0.0.0" && r.Mask == "0.0.0.0";

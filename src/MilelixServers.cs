@@ -50,11 +50,13 @@ namespace PrilaVia
         // Addresses that some internet providers filter from outside.
         private static readonly string[] FilteredCodes = { "203.0.113.5", "203.0.113.6" };
 
+        /// <summary>The built-in ID servers, through AddressMap.</summary>
         internal static List<string> BuiltInIds()
         {
             return IdCodes.Select(MilelixNetworkSettings.Address).ToList();
         }
 
+        /// <summary>The built-in relay servers, through AddressMap.</summary>
         internal static List<string> BuiltInRelays()
         {
             return RelayCodes.Select(MilelixNetworkSettings.Address).ToList();
@@ -92,6 +94,7 @@ namespace PrilaVia
             }
         }
 
+        /// <summary>Whether some internet providers filter the address.</summary>
         internal static bool IsKnownFiltered(string ip)
         {
             return FilteredCodes.Select(MilelixNetworkSettings.Address).Contains(ip);

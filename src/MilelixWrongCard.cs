@@ -137,6 +137,7 @@ namespace PrilaVia
             return lines;
         }
 
+        /// <summary>The finding for this computer's adapters and the service's log lines.</summary>
         internal static string Detect(NativeWrongCardOps ops)
         {
             return Detect(ops.Adapters(), ops.ServiceLines());

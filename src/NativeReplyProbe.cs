@@ -59,6 +59,7 @@ namespace PrilaVia
             return exchanges.ToList();
         }
 
+        /// <summary>The TCP and UDP exchange with one ID server.</summary>
         private static ReplyExchange Exchange(ReachProbe probe)
         {
             ReplyExchange exchange = new ReplyExchange { Endpoint = probe.Endpoint };
@@ -199,6 +200,7 @@ namespace PrilaVia
             return exchanges.Any(e => !e.TcpReply || e.UdpReplies == 0) ? ReplyVerdict.Partial : ReplyVerdict.Ok;
         }
 
+        /// <summary>The row's level for a verdict.</summary>
         internal static DiagnosticLevel Level(ReplyVerdict verdict)
         {
             switch (verdict)
@@ -210,6 +212,7 @@ namespace PrilaVia
             }
         }
 
+        /// <summary>The row's finding for a verdict over the exchanges.</summary>
         internal static string Finding(ReplyVerdict verdict, List<ReplyExchange> exchanges)
         {
             int n = exchanges.Count;
@@ -232,6 +235,7 @@ namespace PrilaVia
             }
         }
 
+        /// <summary>The row's steps for a verdict.</summary>
         internal static string Steps(ReplyVerdict verdict)
         {
             string run = MilelixButtonNumbers.Ref(MilelixButtonId.Run);

@@ -67,6 +67,7 @@ namespace PrilaVia
         /// </summary>
         public readonly Dictionary<string, DateTime> UdpReplies = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>The scan as one technical entry.</summary>
         public string Technical()
         {
             return "RegisteredNow=" + RegisteredNow + "; LastRegistered=" + RegistrationLog.Stamp(LastRegistered) + " " + (RegisteredServer ?? "-")
@@ -201,6 +202,7 @@ namespace PrilaVia
             return scan.TooFrequent >= 3 && scan.RegisteredBetweenPushbacks >= 2;
         }
 
+        /// <summary>The finding when the server rejected the ID.</summary>
         internal static string RejectedFinding(RegistrationScan scan)
         {
             string meaning = scan.RejectedResult == "ID_EXISTS"
@@ -211,11 +213,13 @@ namespace PrilaVia
                 + " تا این حل نشود کسی به این رایانه وصل نمی‌شود و خطاهای شبکهٔ لاگ پیامد همین است.";
         }
 
+        /// <summary>The steps for a rejected ID.</summary>
         internal static string RejectedSolution(Version installed)
         {
             return UpdateFirst(installed) + "تغییر اینترنت یا اجرای دوبارهٔ سرویس کمکی نمی‌کند؛ بسته گزارش را همراه شناسهٔ این رایانه برای پشتیبانی درسان بفرستید تا ثبت شناسه روی سرور اصلاح شود.";
         }
 
+        /// <summary>The finding when the registration lapsed.</summary>
         internal static string NotRegisteredFinding(RegistrationScan scan)
         {
             return "پس از " + (scan.LastRegistered.HasValue ? "آخرین ثبت موفق (" + Stamp(scan.LastRegistered) + ")" : "شروع لاگ")
@@ -224,6 +228,7 @@ namespace PrilaVia
                 + "؛ تا ثبت انجام نشود، دیگران نمی‌توانند به این رایانه وصل شوند.";
         }
 
+        /// <summary>The steps for a lapsed registration.</summary>
         internal static string NotRegisteredSolution(RegistrationScan scan, Version installed)
         {
             return UpdateFirst(installed) + "نتیجهٔ آزمایش پورت‌ها و اینترنت را بررسی کنید، VPN و پراکسی را یک بار خاموش کنید و با اینترنت دیگری (مثلاً اینترنت گوشی) آزمایش کنید."
@@ -238,6 +243,7 @@ namespace PrilaVia
                 + (scan.RegisteredServer == null ? "" : " با سرور " + scan.RegisteredServer) + ".";
         }
 
+        /// <summary>The finding for TOO_FREQUENT answers.</summary>
         internal static string TooFrequentFinding(RegistrationScan scan)
         {
             return "سرور شناسه " + FreshRepairPlanner.Persian(scan.TooFrequent) + " بار به ثبت این رایانه پاسخ «تکرار زیاد» (TOO_FREQUENT) داد؛ آخرین بار "
@@ -245,6 +251,9 @@ namespace PrilaVia
                 + (LooksCloned(scan) ? " میان این پاسخ‌ها ثبت موفق هم بود؛ این الگو یعنی رایانهٔ دیگری با همین شناسه به نوبت ثبت می‌شود." : "");
         }
 
+        /// <summary>
+        /// The steps for TOO_FREQUENT answers: a new ID for a copied computer, else waiting.
+        /// </summary>
         internal static string TooFrequentSolution(RegistrationScan scan)
         {
             return LooksCloned(scan)
@@ -252,17 +261,22 @@ namespace PrilaVia
                 : "معمولاً خودش برطرف می‌شود: چند دقیقه صبر کنید و " + Product + " را پشت سر هم نبندید و باز نکنید. اگر ادامه داشت، بسته گزارش را برای پشتیبانی بفرستید.";
         }
 
+        /// <summary>The finding for failed TCP handshakes with the ID server.</summary>
         internal static string HandshakeFinding(RegistrationScan scan)
         {
             return FreshRepairPlanner.Persian(scan.HandshakeFailures) + " بار دست‌دهی TCP با سرور شناسه ناموفق بود"
                 + (scan.RegisteredNow || scan.UdpReplies.Count > 0 ? "، ولی سرور از راه دیگر پاسخ داده است." : " و پاسخ دیگری هم از سرور دیده نشد.");
         }
 
+        /// <summary>The steps for failed TCP handshakes.</summary>
         internal static string HandshakeSolution()
         {
             return "اگر ثبت از راه دیگری انجام شده، اقدامی لازم نیست. در غیر این صورت آخرین نسخهٔ " + Product + " را نصب کنید؛ برنامهٔ امنیتی یا پراکسی‌ای که ترافیک را بازرسی می‌کند هم می‌تواند این دست‌دهی را بشکند. اگر باقی ماند، بسته گزارش را برای پشتیبانی بفرستید.";
         }
 
+        /// <summary>
+        /// The finding for a change of this computer's address; null when the log shows none.
+        /// </summary>
         internal static string AddressChangeFinding(RegistrationScan scan)
         {
             if (!scan.AddressChanged.HasValue) return null;
@@ -312,6 +326,7 @@ namespace PrilaVia
             return time.Value.ToString(time.Value.Date == DateTime.Today ? "HH:mm" : "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
         }
 
+        /// <summary>The host of "host:port", or the text as it is.</summary>
         private static string Host(string server)
         {
             string host;
@@ -323,6 +338,7 @@ namespace PrilaVia
     /// <summary>The row for UDP registrations whose replies do not come back.</summary>
     internal static class MilelixReplyLoss
     {
+        /// <summary>The finding for unanswered UDP registrations.</summary>
         internal static string Finding(RegistrationScan scan)
         {
             DateTime lastReply = scan.UdpReplies.Count == 0 ? DateTime.MinValue : scan.UdpReplies.Values.Max();
@@ -331,6 +347,7 @@ namespace PrilaVia
                 + (scan.RegisteredNow ? "؛ ثبت از راه TCP انجام شده است." : "؛ این رایانه الان در سرور ثبت نیست.");
         }
 
+        /// <summary>The steps for UDP replies that do not come back.</summary>
         internal static string Steps()
         {
             return "فایروال یا آنتی‌ویروس این رایانه، یا مودم و شبکه، بسته‌های UDP برگشتی را حذف می‌کند. فایروال برنامه‌های امنیتی را یک بار خاموش کنید و با اینترنت دیگری (مثلاً اینترنت گوشی) آزمایش کنید؛ "

@@ -1,5 +1,5 @@
 /*
- * The few messages of the ID servers' rendezvous protocol (protobuf, package hbb) that the reply
+ * The few messages of the ID servers' rendezvous protocol (protobuf) that the reply
  * probe sends and reads, written and read by hand: RendezvousMessage's oneof fields register_pk
  * (15), register_pk_response (16), test_nat_request (20) and test_nat_response (21), and the TCP
  * framing, a little-endian length header of 1 to 4 bytes whose two low bits give its size less one.
@@ -148,6 +148,9 @@ namespace PrilaVia
             return Fill(stream, (int)(header >> 2));
         }
 
+        /// <summary>
+        /// Exactly count bytes of the stream; throws EndOfStreamException when it ends first.
+        /// </summary>
         private static byte[] Fill(Stream stream, int count)
         {
             byte[] data = new byte[count];
@@ -160,12 +163,14 @@ namespace PrilaVia
             return data;
         }
 
+        /// <summary>Writes a base-128 varint.</summary>
         private static void Varint(Stream s, ulong value)
         {
             for (; value >= 0x80; value >>= 7) s.WriteByte((byte)(value | 0x80));
             s.WriteByte((byte)value);
         }
 
+        /// <summary>Reads the base-128 varint at at and moves past it.</summary>
         private static ulong ReadVarint(byte[] data, ref int at)
         {
             ulong value = 0;

@@ -29,6 +29,9 @@ namespace StandInServer
         private HttpListener http;
         private bool answerUdp = true;
 
+        /// <summary>
+        /// Runs the stand-in with the command line's options until the process is stopped.
+        /// </summary>
         public static void Main(string[] args)
         {
             using (Start(args))
@@ -110,6 +113,7 @@ namespace StandInServer
             return s;
         }
 
+        /// <summary>Closes every listener.</summary>
         public void Dispose()
         {
             foreach (TcpListener l in listeners) l.Stop();
@@ -143,6 +147,9 @@ namespace StandInServer
             return null;
         }
 
+        /// <summary>
+        /// Listens on TCP at the address; without answer, connections are only held open.
+        /// </summary>
         private void Tcp(IPEndPoint at, bool answer)
         {
             TcpListener l = new TcpListener(at);
@@ -174,6 +181,7 @@ namespace StandInServer
             });
         }
 
+        /// <summary>"a[:port]" as an endpoint, with the given port as default.</summary>
         private static IPEndPoint Parse(string text, int port)
         {
             string[] parts = text.Trim().Split(':');
