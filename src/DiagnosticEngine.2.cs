@@ -115,11 +115,11 @@ namespace PrilaVia
             ReadUninstallEntries(RegistryHive.LocalMachine, RegistryView.Registry64, found, technicalLogger);
             ReadUninstallEntries(RegistryHive.LocalMachine, RegistryView.Registry32, found, technicalLogger);
 
-            // Keeps the first entry for each RegistrySource, compared without regard to case. The
-            // source string already contains the hive, the view and the key name, so only entries
-            // from the same key under the same view collapse.
+            // Keeps the first entry for each key, compared without regard to case. Both views of
+            // the current user's Software key are one key, so there the view is left out of the
+            // comparison; under the local machine, entries collapse only within the same view.
             return found
-                .GroupBy(item => item.RegistrySource, StringComparer.OrdinalIgnoreCase)
+                .GroupBy(item => item.RegistryHive == RegistryHive.CurrentUser ? item.RegistryHive + "/" + item.RegistryKeyName : item.RegistrySource, StringComparer.OrdinalIgnoreCase)
                 .Select(group => group.First())
                 .ToList();
         }
@@ -267,6 +267,7 @@ namespace PrilaVia
                 using (var collection = searcher.Get())
                 {
                     foreach (ManagementObject obj in collection)
+                    using (obj)
                     {
                         var name = Convert.ToString(obj["Name"], CultureInfo.InvariantCulture);
                         var display = Convert.ToString(obj["DisplayName"], CultureInfo.InvariantCulture);
@@ -283,7 +284,6 @@ namespace PrilaVia
                             if (!string.Equals(state, "Running", StringComparison.OrdinalIgnoreCase))
                                 stopped.Add(display);
                             AddTechnical("سرویس درسان\u200Cدسک", "Name=" + name + "; DisplayName=" + display + "; State=" + state + "; StartMode=" + startMode);
-                            obj.Dispose();
                         }
                     }
                 }

@@ -239,10 +239,9 @@ namespace PrilaVia
                         string remoteEndpoint = fields[2];
                         foreach (ServerEndpoint endpoint in tcpEndpoints)
                         {
-                            // The port test includes the colon, so for port 443 a remote of
-                            // "…:443" matches but "…:4430" does not.
-                            if (remoteEndpoint.IndexOf(endpoint.Address, StringComparison.OrdinalIgnoreCase) >= 0
-                                && remoteEndpoint.EndsWith(":" + endpoint.Port, StringComparison.OrdinalIgnoreCase))
+                            // The whole "address:port" must match, so neither another host whose
+                            // address contains this one nor port 4430 for 443 counts.
+                            if (remoteEndpoint.Equals(endpoint.AddressAndPort, StringComparison.OrdinalIgnoreCase))
                             {
                                 activeEndpoints.Add(endpoint.DisplayText);
                             }

@@ -104,7 +104,8 @@ namespace PrilaVia.Tests
                 if (warned)
                 {
                     Assert.Equal(DiagnosticLevel.Warning, row.Level);
-                    Assert.Contains("«dorsandesk 2.0.1»", row.Finding);
+                    // Named once: both registry views read the current user's one key.
+                    Assert.Contains("ویندوز «dorsandesk 2.0.1» را", row.Finding);
                 }
             }
         }
