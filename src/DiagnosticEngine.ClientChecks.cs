@@ -270,13 +270,13 @@ namespace PrilaVia
                 // The portable copy is looked for only at this one fixed path under
                 // LocalApplicationData. File.Exists returns false instead of throwing on a bad or
                 // inaccessible path.
-                string port = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dorsandesk", "dorsandesk.exe");
-                bool portableThere = File.Exists(port);
+                string portable = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dorsandesk", "dorsandesk.exe");
+                bool portableThere = File.Exists(portable);
                 AddTechnical("نصب ناقص", string.Join("; ", broken.Select(i => i.DisplayText + " code=" + i.ProductCode + " location=" + SafePath(i.InstallLocation)).ToArray()) + "; portable=" + portableThere);
                 // The finding names every broken entry. The extra clause about the portable folder
                 // appears only when that executable exists.
                 Add(DiagnosticLevel.Warning, BrokenInstallStage,
-                    "ویندوز «" + string.Join("»، «", broken.Select(i => i.DisplayText).ToArray()) + "» را نصب‌شده می‌شناسد، ولی فایل برنامه در پوشهٔ نصب نیست؛ نصب نیمه‌کاره مانده است" + (portableThere ? " و برنامه از نسخهٔ قابل‌حمل در " + SafePath(Path.GetDirectoryName(port)) + " اجرا می‌شود (بدون سرویس، پس تنظیمات ذخیره نمی‌شود)." : "."),
+                    "ویندوز «" + string.Join("»، «", broken.Select(i => i.DisplayText).ToArray()) + "» را نصب‌شده می‌شناسد، ولی فایل برنامه در پوشهٔ نصب نیست؛ نصب نیمه‌کاره مانده است" + (portableThere ? " و برنامه از نسخهٔ قابل‌حمل در " + SafePath(Path.GetDirectoryName(portable)) + " اجرا می‌شود (بدون سرویس، پس تنظیمات ذخیره نمی‌شود)." : "."),
                     BrokenInstallSolution(portableThere), 12);
             }
             catch (Exception ex) { AddTechnical("بررسی نصب ناقص کامل نشد", ex.GetBaseException().Message); }

@@ -289,7 +289,7 @@ namespace PrilaVia
             TcpTestResult[] firstTcp = RunTcpRound(tcpEndpoints);
             // A short pause lets a flapping route recover, then the second round separates
             // transient failures from stable failures.
-            System.Threading.Thread.Sleep(250);
+            Thread.Sleep(250);
             TcpTestResult[] secondTcp = RunTcpRound(tcpEndpoints);
 
             // Each host is pinged once, even when it appears with several ports or with both
@@ -350,7 +350,7 @@ namespace PrilaVia
             // The UDP rounds follow the same two-round pattern as TCP, with the same 250 ms pause
             // between them.
             UdpTestResult[] firstUdp = RunUdpRound(udpEndpoints);
-            System.Threading.Thread.Sleep(250);
+            Thread.Sleep(250);
             UdpTestResult[] secondUdp = RunUdpRound(udpEndpoints);
             // Warning results, meaning probe errors, are not counted in any of these three totals.
             int udpSilent = 0; int udpAnswered = 0; int udpRejected = 0;
@@ -549,7 +549,7 @@ namespace PrilaVia
             // silence is neither proof of success nor a definitive blocked port.
             int udpTimeout = Math.Max(350, Math.Min(timeoutMs, 1400));
             // A fixed ASCII payload; its byte count is what "Sent" reports.
-            byte[] probe = System.Text.Encoding.ASCII.GetBytes("DOR-DIAG-UDP/1");
+            byte[] probe = Encoding.ASCII.GetBytes("DOR-DIAG-UDP/1");
             // Declared outside the try so the catch blocks can report whether the payload was sent
             // before the failure; it stays 0 if the error came first.
             int sentBytes = 0;

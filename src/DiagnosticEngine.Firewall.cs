@@ -34,7 +34,7 @@ namespace PrilaVia
             Report(59, "در حال بررسی سیاست خروجی فایروال ویندوز...");
             var profileChecked = false;
             var outboundBlocked = false;
-            var activeProfiles = new List<bool>();
+            var profilesEnabled = new List<bool>();
             var candidateLogPaths = new List<string>();
             try
             {
@@ -66,7 +66,7 @@ namespace PrilaVia
                         bool.TryParse(fields[2], out enabled);
                         // The flag of every profile is recorded, whether or not it is active; this
                         // list later feeds the all-profiles-off test.
-                        activeProfiles.Add(enabled);
+                        profilesEnabled.Add(enabled);
                         bool isActiveProfile;
                         bool.TryParse(fields[3], out isActiveProfile);
                         // Only a profile that is both enabled and active, with an outbound action
@@ -95,7 +95,7 @@ namespace PrilaVia
                         // profileChecked becomes true only if the registry yields at least one
                         // profile, so an empty result leaves the check unconfirmed.
                         profileChecked = true;
-                        activeProfiles.Add(rp.Enabled);
+                        profilesEnabled.Add(rp.Enabled);
                         if (rp.Enabled && rp.OutboundBlock) outboundBlocked = true;
                         if (!string.IsNullOrWhiteSpace(rp.LogFile)) candidateLogPaths.Add(Environment.ExpandEnvironmentVariables(rp.LogFile));
                         AddTechnical("پروفایل فایروال ویندوز (رجیستری)", "Name=" + rp.Name + "; Enabled=" + rp.Enabled + "; DefaultOutbound=" + (rp.OutboundBlock ? "Block" : "Allow") + "; LogFile=" + SafePath(rp.LogFile));
@@ -157,7 +157,7 @@ namespace PrilaVia
                 // still let the traffic through.
                 Add(DiagnosticLevel.Warning, "سیاست خروجی فایروال ویندوز", "در دست\u200Cکم یک پروفایل فعال فایروال، سیاست پیش\u200Cفرض ارتباط خروجی روی Block است. ممکن است قانون مجازکننده جداگانه وجود داشته باشد؛ بنابراین این مورد به\u200Cتنهایی مسدودی قطعی پورت نیست.", "وجود قانون Allow برای برنامه درسان\u200Cدسک و UDP مقصدهای گزارش را بررسی کنید. در رایانه سازمانی، مدیر شبکه باید Policy مؤثر را کنترل کند.", 59, actionKind: DiagnosticActionKind.FirewallSettings, actionLabel: "باز کردن فایروال ویندوز");
             }
-            else if (MilelixScanFacts.AllProfilesOff(activeProfiles))
+            else if (MilelixScanFacts.AllProfilesOff(profilesEnabled))
             {
                 // This is reached only when there are no drops and no outbound block, and
                 // MilelixScanFacts reports every collected profile flag as off.
@@ -216,11 +216,10 @@ namespace PrilaVia
                     // With a local offset of +03:30, a row stamped 10:00 is tried both as 10:00
                     // local time and as 13:30 local time, which is the same instant read as UTC.
                     var utcRecorded = DateTime.SpecifyKind(recorded, DateTimeKind.Utc).ToLocalTime();
-                    var lowerBound = since;
                     // The upper bound allows rows stamped up to three minutes after now, so small
                     // clock differences do not exclude fresh entries.
                     var upperBound = DateTime.Now.AddMinutes(3);
-                    var freshEnough = (localRecorded >= lowerBound && localRecorded <= upperBound) || (utcRecorded >= lowerBound && utcRecorded <= upperBound);
+                    var freshEnough = (localRecorded >= since && localRecorded <= upperBound) || (utcRecorded >= since && utcRecorded <= upperBound);
                     if (!freshEnough) continue;
                     int port;
                     if (!int.TryParse(values[portIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out port)) continue;

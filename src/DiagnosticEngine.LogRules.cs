@@ -58,7 +58,6 @@ namespace PrilaVia
             // A missing scan becomes an empty RegistrationScan, so every later flag read sees its
             // defaults instead of failing on null.
             RegistrationScan registrationScan = run.Registration ?? new RegistrationScan();
-            bool rejectAsPeerCode = registrationScan.Rejected;
             // Registration findings come first: a rejected ID explains the rest.
             count += AddRegistrationFindings(registrationScan);
 
@@ -71,7 +70,7 @@ namespace PrilaVia
                 // The wording tells whether only fresh events after clearing were scanned
                 // (FreshLogScan) or the whole chosen window.
                 string fromLogs = run.FreshLogScan ? "در رخدادهای جدید پس از پاک‌سازی" : "در لاگ‌های بازه انتخاب‌شده";
-                if (rejectAsPeerCode)
+                if (registrationScan.Rejected)
                 {
                     Add(DiagnosticLevel.Info, "قطع سرویس در گذشته", fromLogs + " نشانهٔ قطع سرویس dalmeza‌دسک دیده شد.",
                         "علت اصلی ردیف «شناسه روی سرور پذیرفته نمی‌شود» است؛ توقف و اجرای دوبارهٔ سرویس آن را حل نمی‌کند.",
@@ -113,7 +112,7 @@ namespace PrilaVia
 
             // The text is split into lines lazily, on the first rule whose pattern matches
             // anywhere, and the same array is then reused for all later rules.
-            string[] linesLower = null;
+            string[] lines = null;
             int warningFindings = 0;
             foreach (LogRule logRule in logRules)
             {
@@ -125,12 +124,12 @@ namespace PrilaVia
                 // A cheap whole-text test first; a match here can still give zero counted hits
                 // once exclusions, stop spans, echoes and the start band are applied per line.
                 if (!logRule.Pattern.IsMatch(text)) continue;
-                if (linesLower == null) linesLower = text.Split('\n');
+                if (lines == null) lines = text.Split('\n');
                 // The same instant is passed to CountRuleHits, Judge and Describe, so recency is
                 // measured against one clock reading per rule.
                 DateTime windowNow = DateTime.Now;
                 MilelixLogWindow.RuleCount counted = CountRuleHits(
-                    logRule, linesLower, windowNow, selfStops);
+                    logRule, lines, windowNow, selfStops);
                 // Self-caused hits are reported even when nothing else counted, so the technical
                 // section explains a rule that matched but produced no finding.
                 if (counted.SelfCaused > 0)
@@ -149,7 +148,7 @@ namespace PrilaVia
                 // With a rejected ID, the codes in RejectionHides always become Info rows pointing
                 // at the rejection row, whatever their verdict, and they are counted without
                 // touching the warning cap.
-                if (rejectAsPeerCode && RejectionHides(logRule.Code))
+                if (registrationScan.Rejected && RejectionHides(logRule.Code))
                 {
                     // The ID itself was rejected: these lines are its symptom.
                     Add(DiagnosticLevel.Info, logRule.Title + " (پیامد ردشدن شناسه)",
@@ -287,7 +286,7 @@ namespace PrilaVia
         }
 
         /// <summary>Counts the lines matching a bare pattern and reads the time of the last one.</summary>
-        internal static void CountRuleHits(System.Text.RegularExpressions.Regex pattern, string[] lines,
+        internal static void CountRuleHits(Regex pattern, string[] lines,
             out int hits, out DateTime? last)
         {
             // The bare pattern is wrapped in a LogRule that sets only Pattern, so it passes
@@ -678,7 +677,7 @@ namespace PrilaVia
             string wrongCardMessage = null;
             // The callback sends every message to the technical section except lines starting with
             // "Adapter: ", which are left out because the adapter list is written below.
-            NativeWrongCardOps bundle = new NativeWrongCardOps(delegate(string t)
+            NativeWrongCardOps ops = new NativeWrongCardOps(delegate(string t)
             {
                 if (t.StartsWith("Adapter: ", StringComparison.Ordinal))
                 {
@@ -690,7 +689,7 @@ namespace PrilaVia
             {
                 // A failure while listing adapters is reported but does not stop the wrong-card
                 // check that follows.
-                List<CardAdapter> adapters = bundle.Adapters();
+                List<CardAdapter> adapters = ops.Adapters();
                 IPAddress chosen;
                 CardAdapter picked = MilelixCardSelection.Pick(adapters, out chosen);
                 // Loopback adapters are omitted from the list. The picked card is recognised by
@@ -708,7 +707,7 @@ namespace PrilaVia
             try
             {
                 // A null result means no wrong card was found, and no finding is added.
-                wrongCardMessage = MilelixWrongCard.Detect(bundle);
+                wrongCardMessage = MilelixWrongCard.Detect(ops);
             }
             catch (Exception wrongCardException)
             {

@@ -139,7 +139,7 @@ namespace PrilaVia
                         // the budget is spent readLimit is 0, and the file is not analyzed but can
                         // still be copied.
                         long analysisLimit = Math.Max(0L, 24L * 1024 * 1024 - analyzedChars);
-                        int readLimit = (int)Math.Min((long)MilelixLogSelection.AnalysisBytes(kind, run.FreshLogScan), analysisLimit);
+                        int readLimit = (int)Math.Min(MilelixLogSelection.AnalysisBytes(kind, run.FreshLogScan), analysisLimit);
                         // Both modes read the tail ending at the snapshot end; fresh mode never
                         // reads below the new-content start, while full mode may read back to the
                         // beginning of the file.
@@ -199,10 +199,10 @@ namespace PrilaVia
                 else if (newest.LastWriteTime < DateTime.Now.AddHours(-24)) Add(DiagnosticLevel.Warning, "تازگی لاگ", "بیش از ۲۴ ساعت از آخرین تغییر لاگ گذشته است و ممکن است مربوط به مشکل فعلی نباشد.", "نیوان را باز کنید، مشکل را دوباره ایجاد کنید و سپس " + MilelixButtonNumbers.Ref(MilelixButtonId.Run) + " را بزنید.", 72);
                 else Add(DiagnosticLevel.Ok, "تازگی لاگ", "آخرین لاگ در ۲۴ ساعت اخیر به‌روزرسانی شده است.", "تحلیل خودکار روی بخش پایانی فایل‌های داخل بازه انتخاب‌شده انجام شد.", 72);
 
-                string analyzedText_value = analyzedText.ToString();
+                string combinedText = analyzedText.ToString();
                 // Pattern checks need text; an empty result is only informational in fresh mode,
                 // where no new content is a normal outcome.
-                if (string.IsNullOrWhiteSpace(analyzedText_value))
+                if (string.IsNullOrWhiteSpace(combinedText))
                 {
                     Add(run.FreshLogScan ? DiagnosticLevel.Info : DiagnosticLevel.Warning, "خواندن لاگ", run.FreshLogScan ? "پس از پاک‌سازی، متن جدید قابل‌تحلیلی در لاگ ثبت نشده است." : "فایل‌های داخل بازه خالی هستند یا متن آن‌ها قابل‌خواندن نبود.", "برنامه را دوباره اجرا کنید و پس از تکرار مشکل، بررسی را مجدداً انجام دهید.", 76);
                     return;
@@ -211,17 +211,17 @@ namespace PrilaVia
                 {
                     // Each analyzer has its own try, so a failure in one is recorded as a
                     // technical entry and the others still run.
-                    run.Registration = RegistrationLog.Parse(analyzedText_value);
+                    run.Registration = RegistrationLog.Parse(combinedText);
                     AddTechnical("ثبت در سرور شناسه (لاگ برنامه)", run.Registration.Technical());
                 }
                 catch (Exception ex) { AddTechnical("خطای بررسی ثبت شناسه", ex.Message); }
-                int signals = FindLogSignals(analyzedText_value);
-                try { AnalyzeConnectionPath(analyzedText_value); } catch (Exception ex) { AddTechnical("خطای بررسی مسیر اتصال", ex.Message); }
+                int signals = FindLogSignals(combinedText);
+                try { AnalyzeConnectionPath(combinedText); } catch (Exception ex) { AddTechnical("خطای بررسی مسیر اتصال", ex.Message); }
                 // Both counts are case-insensitive and whole-word: "Error" and "FATAL" count,
                 // "errors" does not. The second pattern counts both "warn" and "warning".
-                int errorWords = Regex.Matches(analyzedText_value, "(?im)\\b(error|fatal|panic)\\b").Count;
-                int warningWords = Regex.Matches(analyzedText_value, "(?im)\\bwarn(ing)?\\b").Count;
-                AddTechnical("شمارش نشانه‌های لاگ‌های بازه", "KnownSignals=" + signals + "; ErrorWords=" + errorWords + "; WarningWords=" + warningWords + "; AnalyzedFiles=" + analyzed + "; CheckedCharacters=" + analyzedText_value.Length);
+                int errorWords = Regex.Matches(combinedText, "(?im)\\b(error|fatal|panic)\\b").Count;
+                int warningWords = Regex.Matches(combinedText, "(?im)\\bwarn(ing)?\\b").Count;
+                AddTechnical("شمارش نشانه‌های لاگ‌های بازه", "KnownSignals=" + signals + "; ErrorWords=" + errorWords + "; WarningWords=" + warningWords + "; AnalyzedFiles=" + analyzed + "; CheckedCharacters=" + combinedText.Length);
                 // The unknown-error warning appears only when no known signal matched and at least
                 // one error word was found; with signals above zero neither message is added here.
                 if (signals == 0 && errorWords > 0) Add(DiagnosticLevel.Warning, "خطای ناشناخته در لاگ", (run.FreshLogScan ? "در رخدادهای جدید پس از پاک‌سازی" : "در لاگ‌های بازه انتخاب‌شده") + " عبارت‌های خطا وجود دارد، اما با الگوهای شناخته‌شده این نسخه تطبیق کامل پیدا نکرد.", "بسته پشتیبانی را همراه شرح عملیات و زمان دقیق بروز مشکل ارسال کنید تا متن کامل لاگ بررسی شود.", 79);

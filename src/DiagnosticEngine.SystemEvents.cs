@@ -187,10 +187,10 @@ namespace PrilaVia
                 serversText + ". " + result + ".",
                 resolves
                     ? "تبدیل نام کار می‌کند؛ اقدامی لازم نیست."
-                    : "تبدیل نام نشانی‌های درسان در " + (4) + " ثانیه انجام نشد؛ اینترنت، DNS کارت شبکه یا فیلترشکن را بررسی کنید.",
+                    : "تبدیل نام نشانی‌های درسان در " + 4 + " ثانیه انجام نشد؛ اینترنت، DNS کارت شبکه یا فیلترشکن را بررسی کنید.",
                 impact: 30,
                 actionKind: resolves ? DiagnosticActionKind.None : DiagnosticActionKind.RepairNetworking,
-                actionLabel: resolves ? (string)null : "بررسی و اصلاح DNS");
+                actionLabel: resolves ? null : "بررسی و اصلاح DNS");
         }
 
         // ------------- portable leftover -------------
@@ -209,8 +209,8 @@ namespace PrilaVia
                 bool hasProgram = File.Exists(program);
                 // The verdict rests on the folder, whether the executable exists, and the folders
                 // of installed programs; only a true result goes on to a finding.
-                bool installed = MilelixScanFacts.IsPortableLeftover(milelixDesk, hasProgram, InstalledProgramFolders());
-                if (!installed)
+                bool leftover = MilelixScanFacts.IsPortableLeftover(milelixDesk, hasProgram, InstalledProgramFolders());
+                if (!leftover)
                 {
                     return;
                 }

@@ -225,8 +225,8 @@ private void AnalyzeConnectionPath(string text)
             }
             // Each endpoint is copied, so later changes to the caller's list or objects do not
             // reach this engine.
-            serverEndpoints = endpoints.Select(function => function.Copy()).ToList();
-            var tcp = serverEndpoints.First(function => function.Protocol == EndpointProtocol.Tcp);
+            serverEndpoints = endpoints.Select(endpoint => endpoint.Copy()).ToList();
+            var tcp = serverEndpoints.First(endpoint => endpoint.Protocol == EndpointProtocol.Tcp);
             serverAddress = tcp.Address;
             serverPort = tcp.Port;
             timeoutMs = timeout;
@@ -345,9 +345,9 @@ internal static List<FileInfo> AllLogFiles(string userFolder)
                     }
                     files.AddRange(new DirectoryInfo(folder)
                         .GetFiles("*", SearchOption.AllDirectories)
-                        .Where(function => !MilelixCrashRecords.IsRecord(function))
+                        .Where(file => !MilelixCrashRecords.IsRecord(file))
                         .Select(LiveInfo)
-                        .Where(function => function != null && function.Length > 0));
+                        .Where(file => file != null && file.Length > 0));
                 }
                 catch (Exception)
                 {

@@ -196,7 +196,7 @@ namespace PrilaVia
         /// did not arrive or is empty). An ID server gives its port (21116 unless "host:port" says
         /// otherwise) and the NAT-test port one below it; a relay gives 21117 unless it says.
         /// </summary>
-        internal static List<ReachEndpoint> Endpoints(List<string> ids, List<string> relays, List<string> tableIds, LiveServers live)
+        internal static List<ReachEndpoint> Endpoints(List<string> ids, List<string> relays, List<string> logLines, LiveServers live)
         {
             List<ReachEndpoint> list = new List<ReachEndpoint>();
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -221,7 +221,7 @@ namespace PrilaVia
             };
             add(ids, true, "config");
             add(relays, false, "config");
-            add(tableIds.Select(delegate(string line) { Match m = LogServer.Match(line); return m.Success ? m.Groups[1].Value : null; }), true, "log");
+            add(logLines.Select(delegate(string line) { Match m = LogServer.Match(line); return m.Success ? m.Groups[1].Value : null; }), true, "log");
             bool liveIds = live != null && live.Rendezvous.Count > 0;
             bool liveRelays = live != null && live.Relays.Count > 0;
             add(liveIds ? live.Rendezvous : MilelixServers.BuiltInIds(), true, liveIds ? "live" : "built-in");

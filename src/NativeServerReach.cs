@@ -83,13 +83,12 @@ namespace PrilaVia
         catch (Exception ex) { log("Reach: config key unreadable: " + ex.GetBaseException().Message); }
 
         // Stays empty when the log folder or its lines cannot be read; that failure is not logged.
-        List<string> tableIds = new List<string>();
+        List<string> logLines = new List<string>();
         try
         {
-            string idDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MilelixDesk", "log");
-            List<FileInfo> logFiles = DiagnosticEngine.AllLogFiles(idDir);
-            DateTime now = DateTime.Now;
-            tableIds = MilelixWrongCard.ReadLines(logFiles, now.AddHours(-24), 1024 * 1024);
+            string logFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MilelixDesk", "log");
+            List<FileInfo> logFiles = DiagnosticEngine.AllLogFiles(logFolder);
+            logLines = MilelixWrongCard.ReadLines(logFiles, DateTime.Now.AddHours(-24), 1024 * 1024);
         }
         catch (Exception) { }
 
@@ -97,7 +96,7 @@ namespace PrilaVia
         // passed to Endpoints as is.
         LiveServers live = MilelixServers.FetchLive(4000);
         log("Reach: live server lists " + (live == null ? "not reached (built-in lists used)" : live.Rendezvous.Count + " ID + " + live.Relays.Count + " relay"));
-        List<ReachEndpoint> list = MilelixServerReach.Endpoints(ids, relays, tableIds, live);
+        List<ReachEndpoint> list = MilelixServerReach.Endpoints(ids, relays, logLines, live);
         log("Reach: " + list.Count + " endpoints (" + string.Join(", ", list.Select(delegate(ReachEndpoint e) { return e.Text + "/" + e.Source; }).ToArray()) + ")");
         return list;
     }
@@ -181,7 +180,7 @@ namespace PrilaVia
         StringBuilder output = new StringBuilder();
         using (Process process = new Process())
         {
-            process.StartInfo = new System.Diagnostics.ProcessStartInfo(file, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            process.StartInfo = new ProcessStartInfo(file, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             // Both streams share one buffer, so lines interleave in arrival order; the lock is
             // needed because the handlers run on other threads.
             DataReceivedEventHandler onData = delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
@@ -527,18 +526,16 @@ namespace PrilaVia
     /// </summary>
     internal static void Collect(ReachSnapshot snap, List<string> failing, bool traces, Action<string> log)
     {
-        List<string> probes = failing.Take(2).ToList();
+        List<string> traceTargets = failing.Take(2).ToList();
         Dictionary<string, Task<TraceResult>> traceTasks = new Dictionary<string, Task<TraceResult>>();
         if (traces)
         {
             // Distinct keeps the reference address from being traced twice when it is itself
             // failing.
-            foreach (string ip in probes.Concat(new string[] { MilelixNetworkSettings.Address("203.0.113.14") }).Distinct())
+            foreach (string ip in traceTargets.Concat(new string[] { MilelixNetworkSettings.Address("203.0.113.14") }).Distinct())
             {
-                // The loop value is copied so each task's lambda holds its own target.
-                string target = ip;
                 // 23500 ms per trace fits inside the 25000 ms shared wait below.
-                traceTasks[target] = Task.Factory.StartNew(() => Trace(target, 23500), TaskCreationOptions.LongRunning);
+                traceTasks[ip] = Task.Factory.StartNew(() => Trace(ip, 23500), TaskCreationOptions.LongRunning);
             }
         }
         Task<List<string>> securityTask = Task.Factory.StartNew(() => SecurityProducts(log), TaskCreationOptions.LongRunning);
@@ -601,7 +598,7 @@ namespace PrilaVia
     internal static string EvidenceText(ReachSnapshot snap)
     {
         StringBuilder b = new StringBuilder();
-        b.AppendLine("Milelix-Unified 3.6.9 — server reachability (" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + ", " + snap.Ms + " ms)");
+        b.AppendLine("Milelix-Unified " + DiagnosticEngine.CurrentVersion + " — server reachability (" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + ", " + snap.Ms + " ms)");
         b.AppendLine();
         b.AppendLine("== TCP (plain socket, Windows route, " + 4000 + " ms) ==");
         // An AuxOf above 0 marks an endpoint that serves as the NAT test or online check of that
@@ -612,7 +609,7 @@ namespace PrilaVia
         if (snap.Exchanges.Count > 0)
         {
             b.AppendLine();
-            b.AppendLine("== protocol exchange with ID servers (TCP: TestNatRequest -> TestNatResponse; UDP: RegisterPk with a 5-character ID x" + 3 + " on one socket -> RegisterPkResponse; read-only) ==");
+            b.AppendLine("== protocol exchange with ID servers (TCP: TestNatRequest -> TestNatResponse; UDP: RegisterPk with a 5-character ID x" + NativeReplyProbe.UdpTries + " on one socket -> RegisterPkResponse; read-only) ==");
             foreach (ReplyExchange e in snap.Exchanges) b.AppendLine(e.Detail + "  [" + e.Endpoint.Source + "]");
             b.AppendLine("verdict: " + snap.Replies);
         }
