@@ -11,14 +11,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.Serialization.Json;
-using System.Security.Principal;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Management;
 

@@ -11,14 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Management;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
-using System.Windows.Forms;
-using Microsoft.Win32;
 namespace PrilaVia
 {
     internal sealed partial class DiagnosticEngine

@@ -15,7 +15,6 @@ namespace PrilaVia
     using System.Diagnostics;
     using System.Globalization;
     using System.IO;
-    using System.IO.Compression;
     using System.Linq;
     using System.Management;
     using System.Net;
