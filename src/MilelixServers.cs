@@ -125,9 +125,9 @@ namespace PrilaVia
             string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             return new List<AppConfigLocation>
             {
-                new AppConfigLocation { Label = "user", Path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MilelixDesk", "config", OptionFile) },
-                new AppConfigLocation { Label = "service (SYSTEM)", Service = true, Path = System.IO.Path.Combine(windows, @"System32\config\systemprofile\AppData\Roaming\MilelixDesk\config", OptionFile) },
-                new AppConfigLocation { Label = "service (LocalService)", Service = true, Path = System.IO.Path.Combine(windows, @"ServiceProfiles\LocalService\AppData\Roaming\MilelixDesk\config", OptionFile) }
+                new AppConfigLocation { Label = "user", Path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MilelixDesk", "config", OptionFile) },
+                new AppConfigLocation { Label = "service (SYSTEM)", Service = true, Path = Path.Combine(windows, @"System32\config\systemprofile\AppData\Roaming\MilelixDesk\config", OptionFile) },
+                new AppConfigLocation { Label = "service (LocalService)", Service = true, Path = Path.Combine(windows, @"ServiceProfiles\LocalService\AppData\Roaming\MilelixDesk\config", OptionFile) }
             };
         }
 
